@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Reflection;
+using log4net;
+using MynaDataCommon;
+
+namespace MynaData
+{
+    /// <summary>
+    /// Wraps the calendar data source so other objects that need access to calendar events
+    /// are unchanged even if the user reconnects to another source.
+    /// 
+    /// The wrapper also makes it possible to present a friendly "Sign in [service]" 
+    /// button in the navigation pane, and run the cloud service login helper within
+    /// the wrapper.  The helper returns a disconnected data source, and the wrapper
+    /// substitutes the new value in Src.
+    /// 
+    /// </summary>
+    public class DataSourceWrapper
+    {
+        private ILog _log;
+        private UserPrefs _up;
+        private string _appDataPath;
+
+        public event EventHandler OnDisconnect;
+
+        /// <summary>
+        /// Static and set by each new wrapper's constructor, so the last wrapper created decides
+        /// whether Google is offered.
+        /// </summary>
+        private static bool _googleVisible;
+
+        /// <summary>
+        /// Exchange is never available; Google depends on the user preference.
+        /// </summary>
+        public static bool DataSourceAvailable(ICalendarDataSource.DataProvider dp)
+        {
+            if (dp == ICalendarDataSource.DataProvider.EXCHANGE)
+                return false;
+
+            if (dp == ICalendarDataSource.DataProvider.GOOGLE && !_googleVisible)
+                return false;
+
+            return true;
+        }
+
+        public ICalendarDataSource Src
+        {
+            get;
+            private set;
+        }
+
+        public DataSourceWrapper(UserPrefs up)
+        {
+            _log = MynaGlobal.Log;
+            _up = up;
+            _appDataPath = MynaGlobal.AppDataPath;
+            _googleVisible = up.GoogleSignInVisible;
+        }
+
+        public void Disconnect()
+        {
+            // Switches to the NONE source rather than leaving Src null, so callers always have a
+            // source to use.
+            Connect(ICalendarDataSource.DataProvider.NONE);
+            OnDisconnect?.Invoke(null, null);
+        }
+
+        public void Connect(ICalendarDataSource.DataProvider dp)
+        {
+            if(! DataSourceAvailable(dp))
+                throw new NotImplementedException($"Datasource {dp} not implemented");
+
+            _log.Info($"DataSourceWrapper: Connect({dp})");
+            // Connecting again to the current provider does nothing, so the existing login stays
+            // in place.
+            if ((Src != null) && (Src.Provider == dp))
+            {
+                _log.Info($"DataSourceWrapper: Current connection is already {dp}. Exit.");
+                return;
+            }
+
+            // The old source is logged out before the new one is built.
+            Src?.Logout();
+
+            DataSourceParams param = null;
+            switch (dp)
+            {
+                case ICalendarDataSource.DataProvider.EXCHANGE:
+                    throw new NotImplementedException();
+                case ICalendarDataSource.DataProvider.GOOGLE:
+                    param = new GoogleDataSourceParams();
+                    break;
+                case ICalendarDataSource.DataProvider.OUTLOOK:
+                    // Outlook access uses the read/write calendar preference.
+                    param = new GraphDataSourceParams(_up.CalendarReadWrite, null);
+                    break;
+                case ICalendarDataSource.DataProvider.NONE:
+                    param = new NullDataSourceParams();
+                    break;
+            }
+
+            param.Logger = _log;
+            param.AppDataPath = _appDataPath;
+            param.WelcomeHTMLPath = WelcomeHtmlPath;
+
+            Src = DataSourceFactory.Factory(param, _up); 
+            // The preference is only saved after the factory succeeds, so a failed connect does
+            // not store the new provider.
+            _up.CalendarDataSource = dp;
+        }
+
+        private string WelcomeHtmlPath
+        {
+            get
+            {
+                // Resolved next to the entry assembly, not the working directory.
+                var me = new FileInfo(Assembly.GetEntryAssembly().Location);
+                var path = me.DirectoryName;
+                return Path.Combine(path, "welcome.html");
+            }
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using log4net;
+using MynaDataCommon;
+
+namespace MynaData
+{
+    /// <summary>
+    /// Source is GOOGLE, so its audit file is kept apart from other providers.
+    /// </summary>
+    internal class GoogleCalendar : Calendar
+    {
+        public override ICalendarDataSource.DataProvider Source =>
+            ICalendarDataSource.DataProvider.GOOGLE;
+
+        internal GoogleCalendar(ILog logger, string appDataPath, UserPrefs up) : base(logger, appDataPath, up)
+        {
+        }
+
+        public override string ToString()
+        {
+            return "Google";
+        }
+
+        /// <summary>
+        /// Returns the base-class calendar with GOOGLE as its source.
+        /// </summary>
+        public static GoogleCalendar Factory(ILog log, string appDataPath, UserPrefs up)
+        {
+            return new GoogleCalendar(log, appDataPath, up);
+        }
+    }
+}
