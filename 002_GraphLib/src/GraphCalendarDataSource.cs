@@ -13,7 +13,7 @@ namespace GraphLib
         // E X P O R T E D
         ////////////////////////
 
-        public override DataProvider Provider => DataProvider.Graph;
+        public override DataProvider Provider => DataProvider.Outlook;
         /// <summary>
         /// Library setup happens only once per process; a second data source reuses the first one's
         /// scopes, logger, paths and client id, because Init is skipped when already initialised.

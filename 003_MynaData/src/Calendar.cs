@@ -30,16 +30,16 @@ namespace MynaData
 
             switch (ds)
             {
-                case ICalendarDataSource.DataProvider.NONE:
+                case ICalendarDataSource.DataProvider.Null:
                     cal = NullCalendar.Factory(logger, appDataPath, up);
                     break;
-                case ICalendarDataSource.DataProvider.EXCHANGE:
+                case ICalendarDataSource.DataProvider.Exchange:
                     cal = ExchangeCalendar.Factory(logger, appDataPath, up);
                     break;
-                case ICalendarDataSource.DataProvider.GOOGLE:
+                case ICalendarDataSource.DataProvider.Google:
                     cal = GoogleCalendar.Factory(logger, appDataPath, up);
                     break;   
-                case ICalendarDataSource.DataProvider.OUTLOOK:
+                case ICalendarDataSource.DataProvider.Outlook:
                     cal = OutlookCalendar.Factory(logger, appDataPath, up);
                     break;
             }

@@ -19,16 +19,16 @@ namespace MynaData
             ICalendarDataSource ds = null;
             switch (args.Provider)
             {
-                case ICalendarDataSource.DataProvider.NONE:
+                case ICalendarDataSource.DataProvider.Null:
                     ds = new NullCalendarDataSource(args);
                     break;
-                case ICalendarDataSource.DataProvider.GOOGLE:
+                case ICalendarDataSource.DataProvider.Google:
                     ds = new GoogleCalendarDataSource(args);
                     break;
-                case ICalendarDataSource.DataProvider.OUTLOOK:
+                case ICalendarDataSource.DataProvider.Outlook:
                     ds = new GraphLib.GraphCalendarDataSource(args);
                     break;
-                case ICalendarDataSource.DataProvider.EXCHANGE:
+                case ICalendarDataSource.DataProvider.Exchange:
                     // EXCHANGE throws here even though Calendar.Factory has already built an
                     // Exchange calendar.
                     throw new NotImplementedException();

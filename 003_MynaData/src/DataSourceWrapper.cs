@@ -35,10 +35,10 @@ namespace MynaData
         /// </summary>
         public static bool DataSourceAvailable(ICalendarDataSource.DataProvider dp)
         {
-            if (dp == ICalendarDataSource.DataProvider.EXCHANGE)
+            if (dp == ICalendarDataSource.DataProvider.Exchange)
                 return false;
 
-            if (dp == ICalendarDataSource.DataProvider.GOOGLE && !_googleVisible)
+            if (dp == ICalendarDataSource.DataProvider.Google && !_googleVisible)
                 return false;
 
             return true;
@@ -62,7 +62,7 @@ namespace MynaData
         {
             // Switches to the NONE source rather than leaving Src null, so callers always have a
             // source to use.
-            Connect(ICalendarDataSource.DataProvider.NONE);
+            Connect(ICalendarDataSource.DataProvider.Null);
             OnDisconnect?.Invoke(null, null);
         }
 
@@ -86,16 +86,16 @@ namespace MynaData
             DataSourceParams param = null;
             switch (dp)
             {
-                case ICalendarDataSource.DataProvider.EXCHANGE:
+                case ICalendarDataSource.DataProvider.Exchange:
                     throw new NotImplementedException();
-                case ICalendarDataSource.DataProvider.GOOGLE:
+                case ICalendarDataSource.DataProvider.Google:
                     param = new GoogleDataSourceParams();
                     break;
-                case ICalendarDataSource.DataProvider.OUTLOOK:
+                case ICalendarDataSource.DataProvider.Outlook:
                     // Outlook access uses the read/write calendar preference.
                     param = new GraphDataSourceParams(_up.CalendarReadWrite, null);
                     break;
-                case ICalendarDataSource.DataProvider.NONE:
+                case ICalendarDataSource.DataProvider.Null:
                     param = new NullDataSourceParams();
                     break;
             }

@@ -8,7 +8,7 @@ namespace MynaData
     internal class NullCalendar : Calendar
     {
         public override ICalendarDataSource.DataProvider Source =>
-            ICalendarDataSource.DataProvider.NONE;
+            ICalendarDataSource.DataProvider.Null;
 
         /// <summary>
         /// Used for the NONE provider: no account, never logged in.
@@ -41,7 +41,7 @@ namespace MynaData
     /// </summary>
     public class NullCalendarDataSource : ICalendarDataSource
     {
-        public override ICalendarDataSource.DataProvider Provider => ICalendarDataSource.DataProvider.NONE;
+        public override ICalendarDataSource.DataProvider Provider => ICalendarDataSource.DataProvider.Null;
         public NullCalendarDataSource(DataSourceParams args) : base(args)
         { 
 

@@ -9,7 +9,7 @@ namespace MynaData
     internal class ExchangeCalendar : Calendar
     {
         public override ICalendarDataSource.DataProvider Source =>
-            ICalendarDataSource.DataProvider.EXCHANGE;
+            ICalendarDataSource.DataProvider.Exchange;
 
         /// <summary>
         /// All state lives in the base class; this type only fixes Source and the display name.

@@ -9,7 +9,7 @@ namespace MynaData
     internal class GoogleCalendar : Calendar
     {
         public override ICalendarDataSource.DataProvider Source =>
-            ICalendarDataSource.DataProvider.GOOGLE;
+            ICalendarDataSource.DataProvider.Google;
 
         internal GoogleCalendar(ILog logger, string appDataPath, UserPrefs up) : base(logger, appDataPath, up)
         {

@@ -9,7 +9,7 @@ namespace MynaData
     internal class OutlookCalendar : Calendar
     {
         public override ICalendarDataSource.DataProvider Source =>
-            ICalendarDataSource.DataProvider.OUTLOOK;
+            ICalendarDataSource.DataProvider.Outlook;
 
         /// <summary>
         /// Private constructor, so Factory is the only way to create one.

@@ -412,7 +412,7 @@ namespace MynaData
                 }
                 catch
                 {
-                    return MynaDataCommon.ICalendarDataSource.DataProvider.None;
+                    return MynaDataCommon.ICalendarDataSource.DataProvider.Null;
                 }
             }
             set

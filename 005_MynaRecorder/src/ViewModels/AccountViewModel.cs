@@ -62,10 +62,10 @@ namespace MynaRecorder.ViewModels {
                 if(DataSrc.Provider == ICalendarDataSource.DataProvider.Google)
                     return BI(GOOGLE_CALENDAR);
 
-                if(DataSrc.Provider == ICalendarDataSource.DataProvider.ExchangeOnline)
+                if(DataSrc.Provider == ICalendarDataSource.DataProvider.Outlook)
                     return BI(OUTLOOKCALENDAR);
 
-                if(DataSrc.Provider == ICalendarDataSource.DataProvider.O365Exchange)
+                if(DataSrc.Provider == ICalendarDataSource.DataProvider.Exchange)
                     return BI(EXCHANGE_CALENDAR);
 
                 return null;
@@ -225,14 +225,14 @@ namespace MynaRecorder.ViewModels {
         }
 
 
-        private void OutlookLogin() { GenericLogin(ICalendarDataSource.DataProvider.ExchangeOnline); }
+        private void OutlookLogin() { GenericLogin(ICalendarDataSource.DataProvider.Outlook); }
 
 
         private void GoogleLogin() { GenericLogin(ICalendarDataSource.DataProvider.Google); }
 
         public Visibility GoogleAvailable => DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.Google) ? Visibility.Visible : Visibility.Hidden;
 
-        public Visibility ExchangeAvailable => DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.O365Exchange) ? Visibility.Visible : Visibility.Hidden;
+        public Visibility ExchangeAvailable => DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.Exchange) ? Visibility.Visible : Visibility.Hidden;
 
 
         public string AccountName { 

@@ -1,0 +1,119 @@
+using System;
+using System.Threading.Tasks;
+using log4net;
+using MynaData;
+using MynaDataCommon;
+using Xunit;
+
+namespace MynaRecorder.Tests
+{
+    public class DataSourceTests
+    {
+        public DataSourceTests()
+        {
+            MynaGlobal.Log = LogManager.GetLogger("tests");
+            MynaGlobal.AppDataPath = CalendarTests.NewFolder();
+        }
+
+        [Theory]
+        [InlineData(ICalendarDataSource.DataProvider.Null)]
+        [InlineData(ICalendarDataSource.DataProvider.Google)]
+        [InlineData(ICalendarDataSource.DataProvider.Outlook)]
+        public async Task ConnectGivesASignedOutSourceOfThatProviderAndStoresIt(ICalendarDataSource.DataProvider dp)
+        {
+            var up = new UserPrefs();
+            var wrapper = new DataSourceWrapper(up);
+
+            wrapper.Connect(dp);
+
+            Assert.Equal(dp, wrapper.Src.Provider);
+            Assert.Equal(dp, wrapper.Src.Calendar.Source);
+            Assert.Equal(dp, up.CalendarDataSource);
+            Assert.True(string.IsNullOrEmpty(await wrapper.Src.Login(true)));
+            Assert.False(wrapper.Src.IsLoggedIn());
+            Assert.True(string.IsNullOrEmpty(wrapper.Src.AccountName()));
+        }
+
+        [Fact]
+        public void ExchangeIsRefusedAndTheStoredChoiceStays()
+        {
+            var up = new UserPrefs();
+            var wrapper = new DataSourceWrapper(up);
+            wrapper.Connect(ICalendarDataSource.DataProvider.Google);
+
+            Assert.False(DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.Exchange));
+            Assert.Throws<NotImplementedException>(() => wrapper.Connect(ICalendarDataSource.DataProvider.Exchange));
+            Assert.Equal(ICalendarDataSource.DataProvider.Google, up.CalendarDataSource);
+        }
+
+        [Fact]
+        public async Task FetchingWhileSignedOutLeavesAnEmptyCalendar()
+        {
+            var wrapper = new DataSourceWrapper(new UserPrefs());
+            wrapper.Connect(ICalendarDataSource.DataProvider.Google);
+            wrapper.Src.Calendar.Insert(CalendarTests.Event("1", "Review", 10, 40));
+
+            await wrapper.Src.FetchCalendar(7, "en");
+
+            Assert.Equal(0, wrapper.Src.Calendar.Count);
+            Assert.IsType<InvalidOperationException>(wrapper.Src.Calendar.LoadException);
+
+            wrapper.Connect(ICalendarDataSource.DataProvider.Outlook);
+            wrapper.Src.Calendar.Insert(CalendarTests.Event("2", "Review", 10, 40));
+            await wrapper.Src.FetchCalendar(7, "en");
+            Assert.Equal(0, wrapper.Src.Calendar.Count);
+        }
+
+        [Fact]
+        public void DisconnectFallsBackToTheNullSource()
+        {
+            var wrapper = new DataSourceWrapper(new UserPrefs());
+            wrapper.Connect(ICalendarDataSource.DataProvider.Outlook);
+            var raised = false;
+            wrapper.OnDisconnect += (s, e) => raised = true;
+
+            wrapper.Disconnect();
+
+            Assert.True(raised);
+            Assert.Equal(ICalendarDataSource.DataProvider.Null, wrapper.Src.Provider);
+            Assert.Equal("Calendar", wrapper.Src.Calendar.DisplayName());
+        }
+    }
+
+    public class UserPrefsTests
+    {
+        [Fact]
+        public void SettingsAndDeviceValuesReadBackAsStored()
+        {
+            var up = new UserPrefs();
+            up.CalendarLookaheadDays = 11;
+            up.CalendarEventKeywordFilters = "review|standup";
+            up.CalendarDataSource = ICalendarDataSource.DataProvider.Google;
+            var device = "Mic " + Guid.NewGuid();
+            up.SetVAEnabled(device, false);
+            up.SetRecordingThreshold(device, 0.25);
+
+            var again = new UserPrefs();
+            Assert.Equal(11, again.CalendarLookaheadDays);
+            Assert.Equal("review|standup", again.CalendarEventKeywordFilters);
+            Assert.Equal(ICalendarDataSource.DataProvider.Google, again.CalendarDataSource);
+            Assert.False(again.GetVAEnabled(device));
+            Assert.Equal(0.25, again.GetRecordingThreshold(device), 5);
+
+            up.SetVAEnabled(device, true);
+            Assert.True(again.GetVAEnabled(device));
+            Assert.True(again.GetVAEnabled("unknown " + device));
+            Assert.Equal(0, again.GetRecordingThreshold("unknown " + device));
+        }
+
+        [Fact]
+        public void AppSettingsDefaultsKeepTheSubscriptionEnforced()
+        {
+            var up = new UserPrefs();
+            Assert.True(up.EnforceSubscription);
+            Assert.True(up.GoogleSignInVisible);
+            Assert.False(up.DebugWin32RecRequestPID);
+            Assert.True(System.IO.Directory.Exists(up.UserDataPath));
+        }
+    }
+}
