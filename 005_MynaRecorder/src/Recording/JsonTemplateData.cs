@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using MynaDataCommon;
-using MynaRecorder.GraphApi;
-using MynaRecorder.ViewModel;
 
 namespace MynaRecorder.Recording
 {

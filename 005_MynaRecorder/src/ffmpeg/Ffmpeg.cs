@@ -1,7 +1,5 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using MynaDataCommon;
 using MynaRecorder.ScreenRecorder;
-using MynaRecorder.Utilities;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -60,14 +58,13 @@ namespace MynaRecorder.ffmpeg
             if (duration <= 0)
                 return;
 
-            string filler_filename = FILLER_600_MP4;
+            // Looked up in srcFolder, as CreateExtendedFiller does, not in the current directory.
+            string filler_filename = Path.Combine(srcFolder, FILLER_600_MP4);
             double filler_duration = FILLER_600_DURATION;
 
-            // Checked against the current directory, while CreateExtendedFiller builds paths from
-            // srcFolder.
-            if(!File.Exists(FILLER_600_MP4))
+            if(!File.Exists(filler_filename))
             {
-                MynaGlobal.Log.Error("FILLER FILE NOT FOUND " + FILLER_600_MP4);
+                MynaGlobal.Log.Error("FILLER FILE NOT FOUND " + filler_filename);
                 return;
             }
 
@@ -105,7 +102,10 @@ namespace MynaRecorder.ffmpeg
             // Name reflects the total length, e.g. 3 copies gives manifest1800.txt.
             string outfile = Path.Combine(workingfolder, $"manifest{num_files * 600}.txt");
             CreateManifest(files, outfile);
-            return outfile;
+            // CutFile reads a video, not a manifest, so the copies are joined first.
+            string joined = Path.ChangeExtension(outfile, ".mp4");
+            Concat(outfile, joined);
+            return joined;
         }
         public static void Concat(string manifest, string outfile)
         {
@@ -122,6 +122,12 @@ namespace MynaRecorder.ffmpeg
             // Takes the first stream of the video and the first of the audio, copies video and
             // lets audio be re-encoded; -y overwrites outfile.
             Exec("-y -i "+ QuoteStr(videoclip) + " -i "+ QuoteStr(audiolip) + " -map 0:0 -map 1:0 -c:v copy -preset ultrafast -async 1 "+QuoteStr(outfile));
+        }
+
+        internal static void EncodeMp3(string infile, string outfile, bool mono)
+        {
+            // -ac 1 folds the channels into one; -y overwrites outfile.
+            Exec("-y -i " + QuoteStr(infile) + " -codec:a libmp3lame" + (mono ? " -ac 1 " : " ") + QuoteStr(outfile));
         }
     }
 }

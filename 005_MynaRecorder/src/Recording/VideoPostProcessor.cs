@@ -1,0 +1,97 @@
+using MynaDataCommon;
+using MynaRecorder.ffmpeg;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace MynaRecorder.Recording
+{
+    /// <summary>
+    /// Joins the screen clips into one video on the audio's timeline, with black filler for the
+    /// time before and between clips, and lays the mixed audio under it.
+    /// </summary>
+    class VideoPostProcessor
+    {
+        const int WIDTH = 640;
+        const int HEIGHT = 360;
+        /// <summary>
+        /// One frame of the filler (5 fps); a shorter gap is not filled.
+        /// </summary>
+        const double MIN_GAP_SECONDS = 0.2;
+
+        RecordingManager _rm;
+
+        public VideoPostProcessor(RecordingManager rm)
+        {
+            _rm = rm;
+        }
+
+        public void AssembleMP4()
+        {
+            var vm = _rm.VideoMgr;
+            if (vm.NumClips == 0)
+                return;
+
+            var start = _rm.GetEvent(RecordingEvent.EventType.Start, RecordingEvent.MediaSource.Audio);
+            if (start == null)
+            {
+                _rm.log.Error("VideoPostProcessor: no audio start event, so no timeline for the clips");
+                return;
+            }
+            Ffmpeg.EXEPATH = _rm.FFMPEG;
+            if (Assemble(vm.Clips, start.Time, _rm.WorkingPath, MynaGlobal.InstallDirectory, _rm.AudioMgr.MixOutputFileWav, vm.OutputFileMp4))
+                _rm.FileReady(ProductionItem.Type.Mp4File);
+        }
+
+        /// <summary>
+        /// Fills the gap before each clip from audioStart on, joins fillers and clips in
+        /// workingFolder, then combines the result with wavFile into outFile. The filler file is
+        /// taken from srcFolder. Returns false when no video could be made.
+        /// </summary>
+        internal static bool Assemble(IList<VideoClip> clips, DateTime audioStart, string workingFolder, string srcFolder, string wavFile, string outFile)
+        {
+            // Gaps are wall-clock time, so time paused is not cut out: the audio leaves it out, and
+            // video after a pause runs late against the audio by the time paused.
+            var files = new List<string>();
+            var t = audioStart;
+            foreach (var clip in clips)
+            {
+                // A clip the helper did not write is left out and its time is filled with black.
+                if (!File.Exists(clip.RawClipPathMp4))
+                {
+                    MynaGlobal.Log.Error("VideoPostProcessor: clip not found " + clip.RawClipPathMp4);
+                    continue;
+                }
+                double gap = (clip.Start - t).TotalSeconds;
+                if (gap >= MIN_GAP_SECONDS)
+                {
+                    string filler = Path.Combine(workingFolder, $"filler{clip.Sequence}.mp4");
+                    Ffmpeg.GenerateFiller(filler, gap, workingFolder, srcFolder, WIDTH, HEIGHT);
+                    if (File.Exists(filler))
+                        files.Add(filler);
+                }
+                files.Add(clip.RawClipPathMp4);
+                t = clip.End;
+            }
+            if (files.Count == 0)
+                return false;
+
+            string manifest = Path.Combine(workingFolder, "manifest.txt");
+            string video = Path.Combine(workingFolder, "video.mp4");
+            Ffmpeg.CreateManifest(files.ToArray(), manifest);
+            Ffmpeg.Concat(manifest, video);
+            if (!File.Exists(video))
+            {
+                MynaGlobal.Log.Error("VideoPostProcessor: ffmpeg did not join the clips");
+                return false;
+            }
+            Ffmpeg.CombineAudio(video, wavFile, outFile);
+            if (!File.Exists(outFile))
+            {
+                MynaGlobal.Log.Error("VideoPostProcessor: ffmpeg made no mp4 " + outFile);
+                return false;
+            }
+            return true;
+        }
+    }
+}
