@@ -23,6 +23,7 @@ namespace MynaRecorder
 
         private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            MyModel.EditEvent(((ListViewItem)sender).Content as CalendarEvent);
         }
 
 

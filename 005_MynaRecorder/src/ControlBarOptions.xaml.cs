@@ -37,7 +37,7 @@ namespace MynaRecorder
             InitializeComponent();
             this.CtrlBar = parentWindow;
             _meetingTitle = title;
-            _languageOptions = Language.AllLanguages();
+            _languageOptions = ViewModels.Language.AllLanguages();
             LangSelection = userlang;
             if (string.IsNullOrEmpty(LangSelection))
             {

@@ -41,7 +41,7 @@ namespace MynaRecorder
             InitializeComponent();
             _ctrlBar = ctrlBar;
             _meetingTitle = title;
-            _languageOptions = Language.AllLanguages();
+            _languageOptions = ViewModels.Language.AllLanguages();
             LangSelection = userlang;
             // A null or empty user language falls back to the resource default.
             if (string.IsNullOrEmpty(LangSelection))

@@ -23,16 +23,15 @@ namespace Microsoft.Graph
             DateParseHandling = DateParseHandling.None
         };
 
+        private const string BaseUrl = "https://graph.microsoft.com/v1.0";
         private readonly IAuthenticationProvider provider;
-        private readonly string baseUrl;
 
-        public GraphServiceClient(IAuthenticationProvider provider, string baseUrl = "https://graph.microsoft.com/v1.0")
+        public GraphServiceClient(IAuthenticationProvider provider)
         {
             this.provider = provider ?? throw new ArgumentNullException(nameof(provider));
-            this.baseUrl = baseUrl.TrimEnd('/');
         }
 
-        public UserRequestBuilder Me => new UserRequestBuilder(this, baseUrl + "/me");
+        public UserRequestBuilder Me => new UserRequestBuilder(this, BaseUrl + "/me");
 
         /// <summary>Authenticates and sends the message, returning the response body; throws on a non-success status.</summary>
         internal async Task<T> SendAsync<T>(HttpRequestMessage message)
@@ -54,16 +53,22 @@ namespace Microsoft.Graph
         }
     }
 
-    public class UserRequestBuilder
+    /// <summary>What every request builder and request holds: the client and its URL.</summary>
+    public abstract class RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
+        internal readonly GraphServiceClient client;
+        internal readonly string url;
 
-        internal UserRequestBuilder(GraphServiceClient client, string url)
+        internal RequestPart(GraphServiceClient client, string url)
         {
             this.client = client;
             this.url = url;
         }
+    }
+
+    public class UserRequestBuilder : RequestPart
+    {
+        internal UserRequestBuilder(GraphServiceClient client, string url) : base(client, url) { }
 
         public UserCalendarViewCollectionRequestBuilder CalendarView =>
             new UserCalendarViewCollectionRequestBuilder(client, url + "/calendarView");
@@ -71,16 +76,9 @@ namespace Microsoft.Graph
         public CalendarRequestBuilder Calendar => new CalendarRequestBuilder(client, url + "/calendar");
     }
 
-    public class UserCalendarViewCollectionRequestBuilder
+    public class UserCalendarViewCollectionRequestBuilder : RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal UserCalendarViewCollectionRequestBuilder(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal UserCalendarViewCollectionRequestBuilder(GraphServiceClient client, string url) : base(client, url) { }
 
         public UserCalendarViewCollectionRequest Request(IEnumerable<QueryOption> options)
         {
@@ -90,16 +88,9 @@ namespace Microsoft.Graph
         }
     }
 
-    public class UserCalendarViewCollectionRequest
+    public class UserCalendarViewCollectionRequest : RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal UserCalendarViewCollectionRequest(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal UserCalendarViewCollectionRequest(GraphServiceClient client, string url) : base(client, url) { }
 
         /// <summary>A new, unauthenticated GET message for this request.</summary>
         public HttpRequestMessage GetHttpRequestMessage()
@@ -119,60 +110,32 @@ namespace Microsoft.Graph
         }
     }
 
-    public class CalendarRequestBuilder
+    public class CalendarRequestBuilder : RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal CalendarRequestBuilder(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal CalendarRequestBuilder(GraphServiceClient client, string url) : base(client, url) { }
 
         public CalendarEventsCollectionRequestBuilder Events => new CalendarEventsCollectionRequestBuilder(client, url + "/events");
     }
 
-    public class CalendarEventsCollectionRequestBuilder
+    public class CalendarEventsCollectionRequestBuilder : RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal CalendarEventsCollectionRequestBuilder(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal CalendarEventsCollectionRequestBuilder(GraphServiceClient client, string url) : base(client, url) { }
 
         public EventRequestBuilder this[string id] => new EventRequestBuilder(client, url + "/" + Uri.EscapeDataString(id));
     }
 
-    public class EventRequestBuilder
+    public class EventRequestBuilder : RequestPart
     {
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal EventRequestBuilder(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal EventRequestBuilder(GraphServiceClient client, string url) : base(client, url) { }
 
         public EventRequest Request() => new EventRequest(client, url);
     }
 
-    public class EventRequest
+    public class EventRequest : RequestPart
     {
         private static readonly HttpMethod Patch = new HttpMethod("PATCH");
 
-        private readonly GraphServiceClient client;
-        private readonly string url;
-
-        internal EventRequest(GraphServiceClient client, string url)
-        {
-            this.client = client;
-            this.url = url;
-        }
+        internal EventRequest(GraphServiceClient client, string url) : base(client, url) { }
 
         /// <summary>PATCHes the event's non-null properties and returns the event Graph sends back.</summary>
         public Task<Event> UpdateAsync(Event eventToUpdate)

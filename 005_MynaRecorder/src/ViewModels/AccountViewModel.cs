@@ -230,6 +230,8 @@ namespace MynaRecorder.ViewModels {
 
         private void GoogleLogin() { GenericLogin(ICalendarDataSource.DataProvider.Google); }
 
+        private void ExchangeLogin() { GenericLogin(ICalendarDataSource.DataProvider.Exchange); }
+
         public Visibility GoogleAvailable => DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.Google) ? Visibility.Visible : Visibility.Hidden;
 
         public Visibility ExchangeAvailable => DataSourceWrapper.DataSourceAvailable(ICalendarDataSource.DataProvider.Exchange) ? Visibility.Visible : Visibility.Hidden;

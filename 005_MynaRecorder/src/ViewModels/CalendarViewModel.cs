@@ -279,6 +279,20 @@ namespace MynaRecorder.ViewModels
             evt.Resume();
         }
 
+        /// <summary>
+        /// Debug mode only: edits the event's times and sends them to the calendar.
+        /// </summary>
+        internal async void EditEvent(CalendarEvent evt)
+        {
+            if (evt == null || !MainVM.UserPreferences.DebugMode) return;
+            var editor = new EventEditor(evt);
+            editor.ShowDialog();
+            if (!editor.Changed) return;
+            if (!await DataSrc.UpdateEventStartEnd(evt))
+                MessageBox.Show("The calendar did not accept the new times", "MynaRecorder", MessageBoxButton.OK, MessageBoxImage.Error);
+            Refresh();
+        }
+
 
         /// <summary>
         /// Loading is set before the fetch so the wait bar shows while it runs; when not logged in,

@@ -103,7 +103,7 @@ namespace MynaRecorder.ViewModels
             DC.ImageBin.Add(CTRL_BAR_MONITOR_OFF, new BitmapImage(new Uri(@"/resource/monitor_white.png", UriKind.Relative)));
             DC.ImageBin.Add(CTRL_BAR_MONITOR_ON_RECORDING, new BitmapImage(new Uri(@"/resource/monitor_white_blue_on_dot.png", UriKind.Relative)));
             DC.ImageBin.Add(CTRL_BAR_MONITOR_OFF_RECORDING, new BitmapImage(new Uri(@"/resource/monitor_white_dot.png", UriKind.Relative)));
-            DC.ImageBin.Add(CTRL_BAR_TRASH, new BitmapImage(new Uri(@"/resource/ctrl_bar_trash_white_48", UriKind.Relative)));
+            DC.ImageBin.Add(CTRL_BAR_TRASH, new BitmapImage(new Uri(@"/resource/ctrl_bar_trash_white_48.png", UriKind.Relative)));
 
             DC.ImageBin.Add(CTRL_BAR_VIDEO_CHOOSER_GREY, new BitmapImage(new Uri(@"/resource/video_choose_grey.png", UriKind.Relative)));
             DC.ImageBin.Add(CTRL_BAR_VIDEO_CHOOSER_ORANGE, new BitmapImage(new Uri(@"/resource/video_choose_orange.png", UriKind.Relative)));

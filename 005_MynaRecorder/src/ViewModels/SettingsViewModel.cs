@@ -10,7 +10,6 @@ using System.Net.Http.Headers;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Input;
-using MynaRecorder.Util;
 
 namespace MynaRecorder.ViewModels
 {
