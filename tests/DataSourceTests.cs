@@ -47,7 +47,7 @@ namespace MynaRecorder.Tests
         }
 
         [Fact]
-        public async Task FetchingWhileSignedOutLeavesAnEmptyCalendar()
+        public async Task FetchingOrEditingWhileSignedOutChangesNothing()
         {
             var wrapper = new DataSourceWrapper(new UserPrefs());
             wrapper.Connect(ICalendarDataSource.DataProvider.Google);
@@ -59,9 +59,11 @@ namespace MynaRecorder.Tests
             Assert.IsType<InvalidOperationException>(wrapper.Src.Calendar.LoadException);
 
             wrapper.Connect(ICalendarDataSource.DataProvider.Outlook);
-            wrapper.Src.Calendar.Insert(CalendarTests.Event("2", "Review", 10, 40));
+            var evt = CalendarTests.Event("2", "Review", 10, 40);
+            wrapper.Src.Calendar.Insert(evt);
             await wrapper.Src.FetchCalendar(7, "en");
             Assert.Equal(0, wrapper.Src.Calendar.Count);
+            Assert.False(await wrapper.Src.UpdateEventStartEnd(evt));
         }
 
         [Fact]

@@ -222,12 +222,24 @@ namespace MynaRecorder.ViewModels
                 return;
             }
 
+            var up = MainVM.UserPreferences;
+            // Set by the audio device notifications; the chosen devices are checked again here.
+            var devices = MainVM.DeviceSettingsVM;
+            if (devices.DeviceStateChangeAlertFlag)
+            {
+                devices.DeviceStateChangeAlertFlag = false;
+                if (devices.DeviceStateChange(up) != 0)
+                {
+                    MessageBox.Show("The microphone or speaker chosen in the device settings is no longer available.", "MynaRecorder", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Navigate(DeviceSettingsViewModel.ViewName);
+                }
+            }
+
             if (!_polling)
             {
                 return;
             }
 
-            var up = MainVM.UserPreferences;
             // Only events set to record are returned.
             var next = MainVM.DataSource.Src.Calendar.NextOrCurrentEvent();
             if (next != null)
@@ -290,6 +302,8 @@ namespace MynaRecorder.ViewModels
                     up.DebugWin32RecRequestPID ? AskWin32RecPID() : null,
                     pp => OnUI(() => CBVM.VideoControlRefreshProps()));
                 RecordingMgr.OnFileReady += OnFileReady;
+                RecordingMgr.OnStartPostProcess += (s, e) => MainVM.PostProductionVM.SetStatusText("Producing files...");
+                RecordingMgr.OnEndPostProcess += (s, e) => MainVM.PostProductionVM.SetStatusText("All files produced");
                 evt.Start();
                 RecordingMgr.StartAudioRecording(mic, up.GetRecordingThreshold(mic), up.GetVAEnabled(mic), up.SpeakerDeviceName);
                 // Raised on the screen recorder's reader thread.
