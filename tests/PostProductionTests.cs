@@ -21,21 +21,11 @@ namespace MynaRecorder.Tests
     /// </summary>
     public class PostProductionTests
     {
-        static readonly string Root = FindRoot();
-
         public PostProductionTests()
         {
             MynaGlobal.Log = LogManager.GetLogger("tests");
             MynaGlobal.InstallDirectory = AppContext.BaseDirectory;
-            Ffmpeg.EXEPATH = Path.Combine(Root, "stubs", "ffmpeg");
-        }
-
-        static string FindRoot()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "MynaRecorder.sln")))
-                dir = dir.Parent;
-            return dir.FullName;
+            Ffmpeg.EXEPATH = Path.Combine(Repo.Root, "stubs", "ffmpeg");
         }
 
         /// <summary>
@@ -66,27 +56,6 @@ namespace MynaRecorder.Tests
             using (var w = new WaveFileWriter(file, format))
                 w.Write(bytes, 0, bytes.Length);
             return file;
-        }
-
-        static string Run(string exe, string args)
-        {
-            var psi = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true };
-            using (var p = Process.Start(psi))
-            {
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
-        }
-
-        static string Probe(string file, string entries)
-        {
-            return Run("ffprobe", $"-v error -show_entries {entries} -of default=nw=1:nk=1 \"{file}\"");
-        }
-
-        static double Seconds(string text)
-        {
-            return double.Parse(text, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -130,7 +99,7 @@ namespace MynaRecorder.Tests
 
             var mp3 = Path.Combine(dir, "m1.wav.mp3");
             Ffmpeg.EncodeMp3(wav, mp3, mono);
-            Assert.Equal(mono ? "1" : "2", Probe(mp3, "stream=channels"));
+            Assert.Equal(mono ? "1" : "2", Repo.Probe(mp3, "stream=channels"));
         }
 
         [Fact]
@@ -145,7 +114,7 @@ namespace MynaRecorder.Tests
                 var clip = new VideoClip(i, dir);
                 clip.SetStart(i, start.AddSeconds(3 + 4 * i));
                 clip.SetEnd(i, start.AddSeconds(5 + 4 * i));
-                Run("ffmpeg", $"-v error -y -f lavfi -i color=c=red:s=640x360:r=5 -t 2 -c:v libx264 -pix_fmt yuv420p -g 1 -bf 0 \"{clip.RawClipPathMp4}\"");
+                Repo.Run("ffmpeg", $"-v error -y -f lavfi -i color=c=red:s=640x360:r=5 -t 2 -c:v libx264 -pix_fmt yuv420p -g 1 -bf 0 \"{clip.RawClipPathMp4}\"");
                 clips.Add(clip);
             }
             var wav = Wav(Path.Combine(dir, "m1.wav.wav"), new WaveFormat(16000, 16, 2), 0.5, (440, 9));
@@ -153,8 +122,8 @@ namespace MynaRecorder.Tests
 
             Assert.True(VideoPostProcessor.Assemble(clips, start, dir, MynaGlobal.InstallDirectory, wav, mp4));
 
-            Assert.InRange(Seconds(Probe(Path.Combine(dir, "video.mp4"), "format=duration")), 8.6, 9.4);
-            Assert.Equal("video\naudio", Probe(mp4, "stream=codec_type"));
+            Assert.InRange(Repo.Seconds(Repo.Probe(Path.Combine(dir, "video.mp4"), "format=duration")), 8.6, 9.4);
+            Assert.Equal("video\naudio", Repo.Probe(mp4, "stream=codec_type"));
         }
 
         [Fact]
@@ -165,7 +134,7 @@ namespace MynaRecorder.Tests
 
             Ffmpeg.GenerateFiller(filler, 700, dir, MynaGlobal.InstallDirectory, 640, 360);
 
-            Assert.InRange(Seconds(Probe(filler, "format=duration")), 699, 701);
+            Assert.InRange(Repo.Seconds(Repo.Probe(filler, "format=duration")), 699, 701);
         }
 
         [Fact]
@@ -202,7 +171,7 @@ namespace MynaRecorder.Tests
             var work = CalendarTests.NewFolder();
             var wav = Wav(Path.Combine(work, "m1.wav.wav"), new WaveFormat(16000, 16, 2), 0.5, (0, 1), (440, 1), (0, 1.5), (440, 1), (0, 0.5));
             var srt = Path.Combine(CalendarTests.NewFolder(), "m1.wav.srt");
-            var exe = Path.Combine(Root, "stubs", "whisper", "whisper.exe");
+            var exe = Path.Combine(Repo.Root, "stubs", "whisper", "whisper.exe");
 
             Assert.False(TranscriptionPostProcessor.Transcribe(exe, wav, srt, work, "en", "base", true));
             Assert.False(TranscriptionPostProcessor.Transcribe(Path.Combine(work, "whisper.exe"), wav, srt, work, "en", "base", false));

@@ -23,20 +23,12 @@ namespace MynaRecorder.Tests
         public ScreenRecorderTests()
         {
             MynaGlobal.Log = LogManager.GetLogger("tests");
-            MynaGlobal.InstallDirectory = StandInFolder();
+            MynaGlobal.InstallDirectory = Path.Combine(Repo.Root, "stubs", "Win32Rec");
         }
 
         public void Dispose()
         {
             Win32RecIPC.CloseRecorderAysnc();
-        }
-
-        static string StandInFolder()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "MynaRecorder.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "Win32Rec");
         }
 
         static ProcessProxy StartHelper(int? pid = null)
@@ -58,20 +50,6 @@ namespace MynaRecorder.Tests
             catch (ArgumentException)
             {
                 // Already gone.
-            }
-        }
-
-        static double ProbeSeconds(string file)
-        {
-            var psi = new ProcessStartInfo("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + file + "\"")
-            {
-                RedirectStandardOutput = true,
-            };
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return double.Parse(output.Trim(), CultureInfo.InvariantCulture);
             }
         }
 
@@ -110,7 +88,7 @@ namespace MynaRecorder.Tests
             Assert.True(File.Exists(clip));
             double recorded = (stop - start).TotalSeconds;
             Assert.InRange(recorded, 1.4, 5);
-            Assert.InRange(ProbeSeconds(clip), recorded - 0.5, recorded + 0.5);
+            Assert.InRange(Repo.Seconds(Repo.Probe(clip, "format=duration")), recorded - 0.5, recorded + 0.5);
 
             int pid = proxy.Pid;
             Win32RecIPC.CloseRecorderAysnc();

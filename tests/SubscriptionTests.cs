@@ -21,10 +21,7 @@ namespace MynaRecorder.Tests
 
         public SubscriptionTests()
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "MynaRecorder.sln")))
-                dir = dir.Parent;
-            string dll = Path.Combine(dir.FullName, "stubs", "LicenceServer", "bin", "LicenceServer.dll");
+            string dll = Path.Combine(Repo.Root, "stubs", "LicenceServer", "bin", "LicenceServer.dll");
             Assert.True(File.Exists(dll), "licence server stand-in not built: " + dll);
 
             // A free port, found the way the sign-in finds its own.
