@@ -102,13 +102,22 @@ namespace MynaRecorder.Tests
             Assert.Equal(mono ? "1" : "2", Repo.Probe(mp3, "stream=channels"));
         }
 
-        [Fact]
-        public void ClipsAreJoinedOnTheAudioTimelineWithTheMixedAudio()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1.5)]
+        public void ClipsAreJoinedOnTheAudioTimelineWithTheMixedAudio(double paused)
         {
             var dir = CalendarTests.NewFolder();
             var start = new DateTime(2024, 5, 6, 10, 0, 0);
             var clips = new List<VideoClip>();
-            // Black 0-3 s, clip 3-5 s, black 5-7 s, clip 7-9 s.
+            // Black 0-3 s, clip 3-5 s, black 5-7 s (paused from 5.5 s on), clip 7-9 s.
+            var pauseOn = new List<RecordingEvent>();
+            var pauseOff = new List<RecordingEvent>();
+            if (paused > 0)
+            {
+                pauseOn.Add(new AudioRecordingEvent(RecordingEvent.EventType.PauseOn, start.AddSeconds(5.5)));
+                pauseOff.Add(new AudioRecordingEvent(RecordingEvent.EventType.PauseOff, start.AddSeconds(5.5 + paused)));
+            }
             for (int i = 0; i < 2; i++)
             {
                 var clip = new VideoClip(i, dir);
@@ -117,12 +126,12 @@ namespace MynaRecorder.Tests
                 Repo.Run("ffmpeg", $"-v error -y -f lavfi -i color=c=red:s=640x360:r=5 -t 2 -c:v libx264 -pix_fmt yuv420p -g 1 -bf 0 \"{clip.RawClipPathMp4}\"");
                 clips.Add(clip);
             }
-            var wav = Wav(Path.Combine(dir, "m1.wav.wav"), new WaveFormat(16000, 16, 2), 0.5, (440, 9));
+            var wav = Wav(Path.Combine(dir, "m1.wav.wav"), new WaveFormat(16000, 16, 2), 0.5, (440, 9 - paused));
             var mp4 = Path.Combine(dir, "m1.wav.mp4");
 
-            Assert.True(VideoPostProcessor.Assemble(clips, start, dir, MynaGlobal.InstallDirectory, wav, mp4));
+            Assert.True(VideoPostProcessor.Assemble(clips, start, pauseOn, pauseOff, dir, MynaGlobal.InstallDirectory, wav, mp4));
 
-            Assert.InRange(Repo.Seconds(Repo.Probe(Path.Combine(dir, "video.mp4"), "format=duration")), 8.6, 9.4);
+            Assert.InRange(Repo.Seconds(Repo.Probe(Path.Combine(dir, "video.mp4"), "format=duration")), 8.6 - paused, 9.4 - paused);
             Assert.Equal("video\naudio", Repo.Probe(mp4, "stream=codec_type"));
         }
 
@@ -135,6 +144,41 @@ namespace MynaRecorder.Tests
             Ffmpeg.GenerateFiller(filler, 700, dir, MynaGlobal.InstallDirectory, 640, 360);
 
             Assert.InRange(Repo.Seconds(Repo.Probe(filler, "format=duration")), 699, 701);
+        }
+
+        [Fact]
+        public void AJoinReplacesAFileOfTheSameName()
+        {
+            var dir = CalendarTests.NewFolder();
+            var shipped = Path.Combine(MynaGlobal.InstallDirectory, "filler_black_800k_600s.mp4");
+            var manifest = Path.Combine(dir, "manifest.txt");
+            var joined = Path.Combine(dir, "joined.mp4");
+            Ffmpeg.CreateManifest(new[] { shipped }, manifest);
+            Ffmpeg.Concat(manifest, joined);
+
+            Ffmpeg.CreateManifest(new[] { shipped, shipped }, manifest);
+            Ffmpeg.Concat(manifest, joined);
+
+            Assert.InRange(Repo.Seconds(Repo.Probe(joined, "format=duration")), 1199, 1201);
+        }
+
+        [Fact]
+        public void FillerOfPartSecondsIsCutInACommaDecimalCulture()
+        {
+            var dir = CalendarTests.NewFolder();
+            var filler = Path.Combine(dir, "filler.mp4");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Ffmpeg.GenerateFiller(filler, 3.4, dir, MynaGlobal.InstallDirectory, 640, 360);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.InRange(Repo.Seconds(Repo.Probe(filler, "format=duration")), 3.2, 3.6);
         }
 
         [Fact]

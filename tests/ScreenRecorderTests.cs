@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using log4net;
 using MynaDataCommon;
@@ -94,6 +96,32 @@ namespace MynaRecorder.Tests
             Win32RecIPC.CloseRecorderAysnc();
             Assert.Null(Win32RecIPC.GetProxy());
             AssertExits(pid);
+        }
+
+        [Fact]
+        public void TheClipRunningWhenTheRecordingEndsJoinsTheClips()
+        {
+            // RecordingManager's constructor needs WPF and Windows Forms: made bare, with what
+            // VideoManager reads.
+            var rm = (RecordingManager)RuntimeHelpers.GetUninitializedObject(typeof(RecordingManager));
+            typeof(RecordingManager).GetProperty("log").SetValue(rm, LogManager.GetLogger("tests"));
+            typeof(RecordingManager).GetProperty("WorkingPath").SetValue(rm, CalendarTests.NewFolder());
+            typeof(RecordingManager).GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(rm, new List<RecordingEvent>());
+            var ready = new ManualResetEventSlim();
+            var vm = new VideoManager(rm, "wav", pp => ready.Set());
+            Assert.True(ready.Wait(Wait));
+
+            for (int i = 0; i < 2; i++)
+            {
+                vm.StartRecording();
+                vm.StopRecording();
+                Assert.True(SpinWait.SpinUntil(() => vm.NumClips == i + 1, Wait));
+            }
+            vm.StartRecording();
+            vm.EndRecording();
+
+            Assert.Equal(3, vm.NumClips);
+            Assert.True(File.Exists(vm.Clips[2].RawClipPathMp4));
         }
 
         [Fact]

@@ -213,9 +213,10 @@ namespace MynaRecorder.Recording
             AudioMgr.EndRecording(abort);
             VideoMgr.EndRecording(abort);
             IsPaused = false;
-            // Post-processing runs in the background so the UI thread is not blocked by the
-            // mixdown and encoding.
-            Task t = new Task(() => PostProcess(abort)); // In background, on a separate thread
+            // Post-processing runs on its own thread so the UI thread is not blocked by the
+            // mixdown and encoding. It is a foreground thread, so a program closed meanwhile
+            // exits only once the files are made.
+            Thread t = new Thread(() => PostProcess(abort)); // On a separate, foreground thread
             t.Start(); // let it run async, so that we don't freeze on submit button
         }
 

@@ -4,6 +4,7 @@ using MynaRecorder.ScreenRecorder;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -18,8 +19,18 @@ namespace MynaRecorder.Recording
         public delegate void Callback(bool activateWindow);
         public event Callback OnNotifyViewModel;
 
+        /// <summary>
+        /// How long EndRecording waits for the last clip's stop event, so a helper that never
+        /// answers cannot hold the end of the recording.
+        /// </summary>
+        const int CLIP_STOP_TIMEOUT_MS = 10000;
+
         RecordingManager _rm;
         VideoClip CurrentClip { get; set; }
+        /// <summary>
+        /// Reset when a clip starts, set by its stop event.
+        /// </summary>
+        readonly ManualResetEventSlim _clipStopped = new ManualResetEventSlim();
         /// <summary>
         /// Recording is true from StartRecording until the stop event, before the helper has
         /// confirmed the start, so the start handler can rely on CurrentClip.
@@ -117,6 +128,7 @@ namespace MynaRecorder.Recording
             LogEvent(RecordingEvent.EventType.Stop, officialStoptime, ClipSequenceNumber, CurrentClip.RawClipPathMp4);
             Clips.Add(CurrentClip);
             CurrentClip = null;
+            _clipStopped.Set();
             if (OnNotifyViewModel != null)
                 OnNotifyViewModel(false);
         }
@@ -183,6 +195,7 @@ namespace MynaRecorder.Recording
             }
 
             CurrentClip = NewClip();
+            _clipStopped.Reset();
             // The clip becomes current before the helper confirms; its start time is set later in
             // VideoManager_OnStartRecording.
             Win32RecIPC.GetProxy().StartRecording(CurrentClip.RawClipPathMp4);
@@ -212,11 +225,13 @@ namespace MynaRecorder.Recording
             }
             else
             {
-                // A clip still running is stopped; its stop event may arrive after the handlers
-                // below are removed, in which case it is never added to Clips.
+                // A clip still running is stopped, and its stop event, which adds it to Clips, is
+                // awaited before the handlers below are removed.
                 if(CurrentClip != null)
                 { 
                     Win32RecIPC.GetProxy().StopRecording();
+                    if (!_clipStopped.Wait(CLIP_STOP_TIMEOUT_MS))
+                        _rm.log.Error("VideoManager.EndRecording - no stop event for the last clip");
                 }
 
                 Win32RecIPC.GetProxy().OnSelectionChange -= VideoManager_OnSelectionChange;

@@ -39,19 +39,22 @@ namespace MynaRecorder.Recording
                 return;
             }
             Ffmpeg.EXEPATH = _rm.FFMPEG;
-            if (Assemble(vm.Clips, start.Time, _rm.WorkingPath, MynaGlobal.InstallDirectory, _rm.AudioMgr.MixOutputFileWav, vm.OutputFileMp4))
+            var pauseOn = _rm.GetEvents(RecordingEvent.EventType.PauseOn, RecordingEvent.MediaSource.Audio);
+            var pauseOff = _rm.GetEvents(RecordingEvent.EventType.PauseOff, RecordingEvent.MediaSource.Audio);
+            if (Assemble(vm.Clips, start.Time, pauseOn, pauseOff, _rm.WorkingPath, MynaGlobal.InstallDirectory, _rm.AudioMgr.MixOutputFileWav, vm.OutputFileMp4))
                 _rm.FileReady(ProductionItem.Type.Mp4File);
         }
 
         /// <summary>
-        /// Fills the gap before each clip from audioStart on, joins fillers and clips in
-        /// workingFolder, then combines the result with wavFile into outFile. The filler file is
-        /// taken from srcFolder. Returns false when no video could be made.
+        /// Fills the gap before each clip from audioStart on, less the time paused in it (the
+        /// audio and the clips leave paused time out), joins fillers and clips in workingFolder,
+        /// then combines the result with wavFile into outFile. pauseOn[i] ends at pauseOff[i], or
+        /// at the end when there is none. The filler file is taken from srcFolder. Returns false
+        /// when no video could be made.
         /// </summary>
-        internal static bool Assemble(IList<VideoClip> clips, DateTime audioStart, string workingFolder, string srcFolder, string wavFile, string outFile)
+        internal static bool Assemble(IList<VideoClip> clips, DateTime audioStart, IList<RecordingEvent> pauseOn, IList<RecordingEvent> pauseOff,
+            string workingFolder, string srcFolder, string wavFile, string outFile)
         {
-            // Gaps are wall-clock time, so time paused is not cut out: the audio leaves it out, and
-            // video after a pause runs late against the audio by the time paused.
             var files = new List<string>();
             var t = audioStart;
             foreach (var clip in clips)
@@ -63,6 +66,13 @@ namespace MynaRecorder.Recording
                     continue;
                 }
                 double gap = (clip.Start - t).TotalSeconds;
+                for (int i = 0; i < pauseOn.Count; i++)
+                {
+                    var from = pauseOn[i].Time > t ? pauseOn[i].Time : t;
+                    var to = i < pauseOff.Count && pauseOff[i].Time < clip.Start ? pauseOff[i].Time : clip.Start;
+                    if (to > from)
+                        gap -= (to - from).TotalSeconds;
+                }
                 if (gap >= MIN_GAP_SECONDS)
                 {
                     string filler = Path.Combine(workingFolder, $"filler{clip.Sequence}.mp4");

@@ -2,6 +2,7 @@ using MynaDataCommon;
 using MynaRecorder.ScreenRecorder;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -51,7 +52,7 @@ namespace MynaRecorder.ffmpeg
         {
             // Stream copy keeps the cut fast but ends it at key frames, so the length can differ
             // slightly from seconds.
-            Exec($"-ss 00:00:00 -i {QuoteStr(infile)} -t {seconds} -c copy {QuoteStr(outfile)}");
+            Exec($"-ss 00:00:00 -i {QuoteStr(infile)} -t {seconds.ToString(CultureInfo.InvariantCulture)} -c copy {QuoteStr(outfile)}");
         }
         public static void GenerateFiller(string outfile, double duration, string workingfolder, string srcFolder, int width, int height)
         {
@@ -109,8 +110,8 @@ namespace MynaRecorder.ffmpeg
         }
         public static void Concat(string manifest, string outfile)
         {
-            // -safe 0 lets the manifest hold absolute paths.
-            Exec("-f concat -safe 0 -i " + QuoteStr(manifest) + "  -codec copy " + QuoteStr(outfile));
+            // -safe 0 lets the manifest hold absolute paths; -y overwrites outfile.
+            Exec("-y -f concat -safe 0 -i " + QuoteStr(manifest) + "  -codec copy " + QuoteStr(outfile));
         }
         public static void CompressVideo(string inputfile, string outputfile)
         {
