@@ -109,6 +109,22 @@ namespace MynaRecorder.Tests
         }
 
         [Fact]
+        public void DeviceValuesStoredInAnEarlierRunAreReadBack()
+        {
+            var up = new UserPrefs();
+            var device = "Desk mic " + Guid.NewGuid();
+            up.SetRecordingThreshold(device, 0.037);
+            up.SetVAEnabled(device, false);
+
+            // A new run has no key defined for the device.
+            MynaData.Properties.Settings.Default.Properties.Remove(device + "-THRESHOLD");
+            MynaData.Properties.Settings.Default.Properties.Remove(device + "-VAENABLED");
+
+            Assert.Equal(0.037, up.GetRecordingThreshold(device), 5);
+            Assert.False(up.GetVAEnabled(device));
+        }
+
+        [Fact]
         public void AppSettingsDefaultsKeepTheSubscriptionEnforced()
         {
             var up = new UserPrefs();

@@ -129,7 +129,7 @@ namespace MynaRecorder.Tests
             var wav = Wav(Path.Combine(dir, "m1.wav.wav"), new WaveFormat(16000, 16, 2), 0.5, (440, 9 - paused));
             var mp4 = Path.Combine(dir, "m1.wav.mp4");
 
-            Assert.True(VideoPostProcessor.Assemble(clips, start, pauseOn, pauseOff, dir, MynaGlobal.InstallDirectory, wav, mp4));
+            Assert.True(VideoPostProcessor.Assemble(clips, start, pauseOn, pauseOff, dir, MynaGlobal.InstallDirectory, wav, mp4, MynaGlobal.Log));
 
             Assert.InRange(Repo.Seconds(Repo.Probe(Path.Combine(dir, "video.mp4"), "format=duration")), 8.6 - paused, 9.4 - paused);
             Assert.Equal("video\naudio", Repo.Probe(mp4, "stream=codec_type"));
@@ -217,11 +217,11 @@ namespace MynaRecorder.Tests
             var srt = Path.Combine(CalendarTests.NewFolder(), "m1.wav.srt");
             var exe = Path.Combine(Repo.Root, "stubs", "whisper", "whisper.exe");
 
-            Assert.False(TranscriptionPostProcessor.Transcribe(exe, wav, srt, work, "en", "base", true));
-            Assert.False(TranscriptionPostProcessor.Transcribe(Path.Combine(work, "whisper.exe"), wav, srt, work, "en", "base", false));
+            Assert.False(TranscriptionPostProcessor.Transcribe(exe, wav, srt, work, "en", "base", true, MynaGlobal.Log));
+            Assert.False(TranscriptionPostProcessor.Transcribe(Path.Combine(work, "whisper.exe"), wav, srt, work, "en", "base", false, MynaGlobal.Log));
             Assert.False(File.Exists(srt));
 
-            Assert.True(TranscriptionPostProcessor.Transcribe(exe, wav, srt, work, "en", "base", false));
+            Assert.True(TranscriptionPostProcessor.Transcribe(exe, wav, srt, work, "en", "base", false, MynaGlobal.Log));
             var cues = Regex.Matches(File.ReadAllText(srt), @"(\d\d:\d\d:\d\d,\d\d\d) --> (\d\d:\d\d:\d\d,\d\d\d)")
                 .Select(m => new[] { m.Groups[1].Value, m.Groups[2].Value }.Select(s => TimeSpan.Parse(s.Replace(',', '.'), CultureInfo.InvariantCulture).TotalSeconds).ToArray())
                 .ToList();

@@ -60,7 +60,7 @@ namespace MynaData
 
         public void Disconnect()
         {
-            // Switches to the NONE source rather than leaving Src null, so callers always have a
+            // Switches to the Null source rather than leaving Src null, so callers always have a
             // source to use.
             Connect(ICalendarDataSource.DataProvider.Null);
             OnDisconnect?.Invoke(null, null);

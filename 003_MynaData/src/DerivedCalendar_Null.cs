@@ -11,7 +11,7 @@ namespace MynaData
             ICalendarDataSource.DataProvider.Null;
 
         /// <summary>
-        /// Used for the NONE provider: no account, never logged in.
+        /// Used for the Null provider: no account, never logged in.
         /// </summary>
         internal NullCalendar(ILog logger, string appDataPath, UserPrefs up) : base(logger, appDataPath, up)
         {

@@ -404,7 +404,7 @@ namespace MynaData
                 {
                     string svalue = Settings.Default.CalendarDataSource;
                     // An unset source falls back to Outlook. Text that Enum.Parse rejects,
-                    // including a case mismatch, returns None instead of throwing.
+                    // including a case mismatch, returns Null instead of throwing.
                     if (string.IsNullOrEmpty(svalue))
                         svalue = MynaDataCommon.ICalendarDataSource.DataProvider.Outlook.ToString();
 
@@ -561,16 +561,14 @@ namespace MynaData
             }
         }
 
-        /// <summary>
-        /// Returns 0 when no key has been defined for this device in the current run.
-        /// </summary>
         public Double GetRecordingThreshold(String devicename)
         {
             float threshold;
 
+            // A key not defined yet in this run is defined, which reloads its stored value.
             string key = ThresholdKey(devicename);
             if ( !UserConfigKeyExists(key) )
-                return 0;
+                CreateKey(key);
 
             // A missing value, an empty string or unparsable text all read back as 0. Parsing is
             // done as float with the current culture, so a stored double loses precision: 0.1
@@ -588,7 +586,7 @@ namespace MynaData
             // only a case-insensitive "true" counts as true beyond that.
             string key = VAKey(devicename);
             if (!UserConfigKeyExists(key))
-                return true;
+                CreateKey(key);
 
             string s = MynaData.Properties.Settings.Default[key] as string;
             if (string.IsNullOrEmpty(s))

@@ -34,7 +34,7 @@ namespace MynaRecorder.Recording
             }
             catch (Exception ex)
             {
-                _rm.log.Error("AudioPostProcessor: mixdown failed: " + ex.Message);
+                _rm.log.Error("AudioPostProcessor.PostProcess - mixdown failed: " + ex.Message);
                 return;
             }
             _rm.FileReady(ProductionItem.Type.WavFile);
@@ -44,7 +44,7 @@ namespace MynaRecorder.Recording
             if (File.Exists(am.MixOutputFileMp3))
                 _rm.FileReady(ProductionItem.Type.Mp3File);
             else
-                _rm.log.Error("AudioPostProcessor: ffmpeg made no mp3 " + am.MixOutputFileMp3);
+                _rm.log.Error("AudioPostProcessor.PostProcess - ffmpeg made no mp3 " + am.MixOutputFileMp3);
         }
 
         /// <summary>

@@ -8,8 +8,8 @@ namespace MynaRecorder.Recording
     /// </summary>
     class ProcessInfo
     {
-        public const int ManualSelectPID = -2;
-        public const int MonitorPID = -1;
+        public const int MANUAL_SELECT_PID = -2;
+        public const int MONITOR_PID = -1;
 
         internal ProcessInfo(int pid, string processName, string name, int monitorIndex, IntPtr hwnd)
         {
@@ -22,7 +22,7 @@ namespace MynaRecorder.Recording
 
         internal static ProcessInfo ManualSelect()
         {
-            return new ProcessInfo(ManualSelectPID, "", "Choose a window", -1, IntPtr.Zero);
+            return new ProcessInfo(MANUAL_SELECT_PID, "", "Choose a window", -1, IntPtr.Zero);
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace MynaRecorder.Recording
         /// </summary>
         internal static ProcessInfo Monitor(int index)
         {
-            return new ProcessInfo(MonitorPID, "", "Monitor " + (index + 1), index, IntPtr.Zero);
+            return new ProcessInfo(MONITOR_PID, "", "Monitor " + (index + 1), index, IntPtr.Zero);
         }
 
         /// <summary>
@@ -56,8 +56,8 @@ namespace MynaRecorder.Recording
         /// </summary>
         public int MonitorIndex { get; private set; }
         public IntPtr HWND { get; private set; }
-        public bool IsManualSelect { get { return PID == ManualSelectPID; } }
-        public bool IsCaptureFromMonitor { get { return PID == MonitorPID; } }
+        public bool IsManualSelect { get { return PID == MANUAL_SELECT_PID; } }
+        public bool IsCaptureFromMonitor { get { return PID == MONITOR_PID; } }
         /// <summary>
         /// Set by the owning ProcessList; exactly one of its entries is selected.
         /// </summary>

@@ -1,3 +1,4 @@
+using log4net;
 using MynaDataCommon;
 using System;
 using System.Diagnostics;
@@ -31,25 +32,25 @@ namespace MynaRecorder.Recording
 
         public void PostProcess()
         {
-            if (Transcribe(WhisperExe, _rm.AudioMgr.MixOutputFileWav, _rm.TranscriptionFilename, _rm.WorkingPath, _language, _model, _isDownloading))
+            if (Transcribe(WhisperExe, _rm.AudioMgr.MixOutputFileWav, _rm.TranscriptionFilename, _rm.WorkingPath, _language, _model, _isDownloading, _rm.log))
                 _rm.FileReady(ProductionItem.Type.Transcription);
         }
 
         /// <summary>
         /// Runs exe on wavFile, which writes its .srt into workingFolder, and moves that to srtFile.
-        /// Returns false when nothing was written.
+        /// Logs to log. Returns false when nothing was written.
         /// </summary>
-        internal static bool Transcribe(string exe, string wavFile, string srtFile, string workingFolder, string language, string model, bool isDownloading)
+        internal static bool Transcribe(string exe, string wavFile, string srtFile, string workingFolder, string language, string model, bool isDownloading, ILog log)
         {
             // A recogniser still downloading may be incomplete, so it is not run.
             if (isDownloading || !File.Exists(exe))
             {
-                MynaGlobal.Log.Info("Transcription skipped: " + (isDownloading ? "recogniser is downloading" : "no recogniser at " + exe));
+                log.Info("TranscriptionPostProcessor.Transcribe - skipped: " + (isDownloading ? "recogniser is downloading" : "no recogniser at " + exe));
                 return false;
             }
 
             string args = $"{StringHelper.QuoteStr(wavFile)} --model {model} --language {language} --output_format srt --output_dir {StringHelper.QuoteStr(workingFolder)}";
-            MynaGlobal.Log.Info("Transcription: " + exe + " " + args);
+            log.Info("TranscriptionPostProcessor.Transcribe - " + exe + " " + args);
             // The recogniser writes <output_dir>/<wav name without extension>.srt.
             string made = Path.Combine(workingFolder, Path.GetFileNameWithoutExtension(wavFile) + ".srt");
             try
@@ -65,7 +66,7 @@ namespace MynaRecorder.Recording
                     p.WaitForExit();
                     if (p.ExitCode != 0 || !File.Exists(made))
                     {
-                        MynaGlobal.Log.Error($"Transcription failed: exit code {p.ExitCode}, {made} " + (File.Exists(made) ? "written" : "missing"));
+                        log.Error($"TranscriptionPostProcessor.Transcribe - failed: exit code {p.ExitCode}, {made} " + (File.Exists(made) ? "written" : "missing"));
                         return false;
                     }
                 }
@@ -76,7 +77,7 @@ namespace MynaRecorder.Recording
             }
             catch (Exception ex)
             {
-                MynaGlobal.Log.Error("Transcription failed: " + ex.Message);
+                log.Error("TranscriptionPostProcessor.Transcribe - failed: " + ex.Message);
                 return false;
             }
         }

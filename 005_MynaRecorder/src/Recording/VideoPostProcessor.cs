@@ -1,3 +1,4 @@
+using log4net;
 using MynaDataCommon;
 using MynaRecorder.ffmpeg;
 using System;
@@ -35,13 +36,13 @@ namespace MynaRecorder.Recording
             var start = _rm.GetEvent(RecordingEvent.EventType.Start, RecordingEvent.MediaSource.Audio);
             if (start == null)
             {
-                _rm.log.Error("VideoPostProcessor: no audio start event, so no timeline for the clips");
+                _rm.log.Error("VideoPostProcessor.AssembleMP4 - no audio start event, so no timeline for the clips");
                 return;
             }
             Ffmpeg.EXEPATH = _rm.FFMPEG;
             var pauseOn = _rm.GetEvents(RecordingEvent.EventType.PauseOn, RecordingEvent.MediaSource.Audio);
             var pauseOff = _rm.GetEvents(RecordingEvent.EventType.PauseOff, RecordingEvent.MediaSource.Audio);
-            if (Assemble(vm.Clips, start.Time, pauseOn, pauseOff, _rm.WorkingPath, MynaGlobal.InstallDirectory, _rm.AudioMgr.MixOutputFileWav, vm.OutputFileMp4))
+            if (Assemble(vm.Clips, start.Time, pauseOn, pauseOff, _rm.WorkingPath, MynaGlobal.InstallDirectory, _rm.AudioMgr.MixOutputFileWav, vm.OutputFileMp4, _rm.log))
                 _rm.FileReady(ProductionItem.Type.Mp4File);
         }
 
@@ -49,11 +50,11 @@ namespace MynaRecorder.Recording
         /// Fills the gap before each clip from audioStart on, less the time paused in it (the
         /// audio and the clips leave paused time out), joins fillers and clips in workingFolder,
         /// then combines the result with wavFile into outFile. pauseOn[i] ends at pauseOff[i], or
-        /// at the end when there is none. The filler file is taken from srcFolder. Returns false
-        /// when no video could be made.
+        /// at the end when there is none. The filler file is taken from srcFolder. Logs to log.
+        /// Returns false when no video could be made.
         /// </summary>
         internal static bool Assemble(IList<VideoClip> clips, DateTime audioStart, IList<RecordingEvent> pauseOn, IList<RecordingEvent> pauseOff,
-            string workingFolder, string srcFolder, string wavFile, string outFile)
+            string workingFolder, string srcFolder, string wavFile, string outFile, ILog log)
         {
             var files = new List<string>();
             var t = audioStart;
@@ -62,7 +63,7 @@ namespace MynaRecorder.Recording
                 // A clip the helper did not write is left out and its time is filled with black.
                 if (!File.Exists(clip.RawClipPathMp4))
                 {
-                    MynaGlobal.Log.Error("VideoPostProcessor: clip not found " + clip.RawClipPathMp4);
+                    log.Error("VideoPostProcessor.Assemble - clip not found " + clip.RawClipPathMp4);
                     continue;
                 }
                 double gap = (clip.Start - t).TotalSeconds;
@@ -92,13 +93,13 @@ namespace MynaRecorder.Recording
             Ffmpeg.Concat(manifest, video);
             if (!File.Exists(video))
             {
-                MynaGlobal.Log.Error("VideoPostProcessor: ffmpeg did not join the clips");
+                log.Error("VideoPostProcessor.Assemble - ffmpeg did not join the clips");
                 return false;
             }
             Ffmpeg.CombineAudio(video, wavFile, outFile);
             if (!File.Exists(outFile))
             {
-                MynaGlobal.Log.Error("VideoPostProcessor: ffmpeg made no mp4 " + outFile);
+                log.Error("VideoPostProcessor.Assemble - ffmpeg made no mp4 " + outFile);
                 return false;
             }
             return true;

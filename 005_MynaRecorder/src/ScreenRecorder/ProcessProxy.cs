@@ -25,12 +25,12 @@ namespace MynaRecorder.ScreenRecorder
     class ProcessProxy
     {
         public const string RecorderAppExeName = "Win32Rec.exe";
-        const string PipePrefix = "Win32Rec.";
-        const int ConnectTimeoutMs = 15000;
+        const string PIPE_PREFIX = "Win32Rec.";
+        const int CONNECT_TIMEOUT_MS = 15000;
         /// <summary>
         /// The helper may still be writing the last clip when it is asked to close.
         /// </summary>
-        const int CloseTimeoutMs = 30000;
+        const int CLOSE_TIMEOUT_MS = 30000;
 
         public delegate void SelectionHandler(string appname);
         public delegate void TimeHandler(DateTime time);
@@ -95,13 +95,13 @@ namespace MynaRecorder.ScreenRecorder
 
         /// <summary>
         /// Waits for the helper to serve its pipe; gives up when it exits first or after
-        /// ConnectTimeoutMs, and then ends a helper it started itself.
+        /// CONNECT_TIMEOUT_MS, and then ends a helper it started itself.
         /// </summary>
         internal void Connect()
         {
             // Asynchronous, so that on Windows a write is not held up by the reader's pending read.
-            _pipe = new NamedPipeClientStream(".", PipePrefix + _process.Id, PipeDirection.InOut, PipeOptions.Asynchronous);
-            DateTime deadline = DateTime.Now.AddMilliseconds(ConnectTimeoutMs);
+            _pipe = new NamedPipeClientStream(".", PIPE_PREFIX + _process.Id, PipeDirection.InOut, PipeOptions.Asynchronous);
+            DateTime deadline = DateTime.Now.AddMilliseconds(CONNECT_TIMEOUT_MS);
             while (true)
             {
                 try
@@ -176,7 +176,7 @@ namespace MynaRecorder.ScreenRecorder
 
         /// <summary>
         /// Asks the helper to exit and waits for it, then closes the pipe. Blocks for up to
-        /// CloseTimeoutMs; Win32RecIPC calls it off the caller's thread.
+        /// CLOSE_TIMEOUT_MS; Win32RecIPC calls it off the caller's thread.
         /// </summary>
         internal void Close()
         {
@@ -187,7 +187,7 @@ namespace MynaRecorder.ScreenRecorder
             _closing = true;
             try
             {
-                if (!_process.WaitForExit(CloseTimeoutMs))
+                if (!_process.WaitForExit(CLOSE_TIMEOUT_MS))
                     log.Error(RecorderAppExeName + " did not exit after CLOSE");
             }
             catch (Exception e)

@@ -39,12 +39,12 @@ namespace MynaRecorder.Subscription
     /// </summary>
     class OAuth2
     {
-        private const string ClientId = "MynaRecorder";
+        private const string CLIENT_ID = "MynaRecorder";
 
         /// <summary>
         /// How long the browser is given to come back from the sign-in page.
         /// </summary>
-        private static readonly TimeSpan SignInWait = TimeSpan.FromMinutes(3);
+        private static readonly TimeSpan SIGN_IN_WAIT = TimeSpan.FromMinutes(3);
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         private static readonly OAuth2 _instance = new OAuth2();
@@ -82,7 +82,7 @@ namespace MynaRecorder.Subscription
                 using (var listener = StartListener(out redirectUri))
                 {
                     Process.Start(AuthorizeUrl(prefs.AuthorizationEndpoint, redirectUri, state));
-                    code = await ReceiveCode(listener, state, SignInWait);
+                    code = await ReceiveCode(listener, state, SIGN_IN_WAIT);
                 }
                 SubscriberToken = await RequestToken(prefs.TokenRequestURI, code, redirectUri);
                 MynaGlobal.Log.Info("Subscription: signed in as " + SubscriberToken.SubscriberId);
@@ -96,7 +96,8 @@ namespace MynaRecorder.Subscription
         }
 
         /// <summary>
-        /// Starts a listener on a free loopback port; redirectUri is its address.
+        /// Starts a listener on a free loopback port; redirectUri is its address. A localhost prefix,
+        /// as Windows lets a user without admin rights listen there but not on an address.
         /// </summary>
         internal static HttpListener StartListener(out string redirectUri)
         {
@@ -104,7 +105,7 @@ namespace MynaRecorder.Subscription
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            redirectUri = $"http://127.0.0.1:{port}/";
+            redirectUri = $"http://localhost:{port}/";
             var listener = new HttpListener();
             listener.Prefixes.Add(redirectUri);
             listener.Start();
@@ -114,7 +115,7 @@ namespace MynaRecorder.Subscription
         internal static string AuthorizeUrl(string authorizationEndpoint, string redirectUri, string state)
         {
             return authorizationEndpoint + (authorizationEndpoint.Contains("?") ? "&" : "?")
-                + "response_type=code&client_id=" + ClientId
+                + "response_type=code&client_id=" + CLIENT_ID
                 + "&redirect_uri=" + Uri.EscapeDataString(redirectUri)
                 + "&state=" + Uri.EscapeDataString(state);
         }
@@ -162,7 +163,7 @@ namespace MynaRecorder.Subscription
                 { "grant_type", "authorization_code" },
                 { "code", code },
                 { "redirect_uri", redirectUri },
-                { "client_id", ClientId },
+                { "client_id", CLIENT_ID },
             });
             using (var response = await Http.PostAsync(tokenRequestUri, form))
             {

@@ -20,7 +20,7 @@ namespace MynaRecorder.ViewModels {
         private bool        _awaitLogin;
 
         /// <summary>
-        /// Keys into ImageBin; Outlook maps to ExchangeOnline and Exchange to O365Exchange.
+        /// Keys into ImageBin, one per DataProvider: Google, Outlook and Exchange.
         /// </summary>
         private const int GOOGLE_CALENDAR   = 0;
         private const int OUTLOOKCALENDAR   = 1;
@@ -122,8 +122,8 @@ namespace MynaRecorder.ViewModels {
 
 
         /// <summary>
-        /// async void: exceptions from SignIn are not caught here. The wait bar stays visible if
-        /// SignIn throws.
+        /// async void: SignIn shows its own failures and does not throw, so the wait bar is always
+        /// hidden again.
         /// </summary>
         private async void MynaSignInSignOut() {
             if(!MynaSubAuthorised) {

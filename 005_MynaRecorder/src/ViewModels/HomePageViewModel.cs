@@ -124,7 +124,8 @@ namespace MynaRecorder.ViewModels
             "CtrlBarMicImage", "CtrlBarSpeakerImage", "CtrlBarPauseImage", "CtrlBarSettingsImage",
             "CtrlBarMonitorImage", "ExtendButtonVisible", "ExtendButtonBorderVisibility",
             "CtrlBarActiveMeetingTitle", "CtrlBarElapsedTime", "CtrlBarTimeLeft", "TicksOdd",
-            "NextMeetingTitle", "NextMeetingTime", "RecordingStateText", "RecordingVisibility", "IdleVisibility"
+            "NextMeetingTitle", "NextMeetingTime", "RecordingStateText", "RecordingVisibility", "IdleVisibility",
+            "MonitorButtonVisible"
         };
 
         /// <summary>
@@ -228,7 +229,11 @@ namespace MynaRecorder.ViewModels
             if (devices.DeviceStateChangeAlertFlag)
             {
                 devices.DeviceStateChangeAlertFlag = false;
-                if (devices.DeviceStateChange(up) != 0)
+                int missing = devices.DeviceStateChange(up);
+                // An empty name is the system default, which is never in the lists: only a chosen
+                // device that is gone is warned of.
+                if (((missing & DeviceSettingsViewModel.MIC_ALERT) != 0 && !string.IsNullOrEmpty(up.MicrophoneDeviceName))
+                    || ((missing & DeviceSettingsViewModel.SPEAKER_ALERT) != 0 && !string.IsNullOrEmpty(up.SpeakerDeviceName)))
                 {
                     MessageBox.Show("The microphone or speaker chosen in the device settings is no longer available.", "MynaRecorder", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Navigate(DeviceSettingsViewModel.ViewName);
@@ -354,7 +359,7 @@ namespace MynaRecorder.ViewModels
         /// <summary>
         /// Ends the active recording. navigate: show the PostProduction page for a kept recording
         /// (true from the bar and at the scheduled end, false on shutdown). trash: discard it,
-        /// writing nothing and not flagging the event recorded.
+        /// writing nothing, not flagging the event recorded and setting it not to record.
         /// </summary>
         public void StopRecording(bool navigate, bool trash)
         {
@@ -377,6 +382,12 @@ namespace MynaRecorder.ViewModels
                 bool hassrt = rm.DefaultTranscriptionStartTime == "after-recording" && MainVM.whisper_is_installed && !MainVM.is_downloading_whisper;
                 // Before EndRecording, whose background post-processing posts files to these rows.
                 MainVM.PostProductionVM.Reset(active, rm.VideoMgr.NumClips > 0, hassrt);
+            }
+            else
+            {
+                // The calendar keeps its override through the next fetch, whose new event objects
+                // are neither stopped nor trashed, so the meeting is not recorded again.
+                MainVM.DataSource.Src.Calendar.SetMeetingOverride(active, false);
             }
             active.Trashed(trash);
             _active = null;
@@ -461,6 +472,11 @@ namespace MynaRecorder.ViewModels
         public BitmapImage CtrlBarTrashImage => CBVM.CtrlBarTrashImage;
         public BitmapImage CtrlBarMonitorImage => CBVM.CtrlBarMonitorImage;
         public Visibility ExtendButtonVisible => CBVM.ExtendButtonVisible;
+
+        /// <summary>
+        /// Screen recording is not offered while the Settings page sets recordings audio only.
+        /// </summary>
+        public Visibility MonitorButtonVisible => MainVM.UserPreferences.AudioOnly ? Visibility.Collapsed : Visibility.Visible;
         public Visibility ExtendButtonBorderVisibility => CBVM.ExtendButtonBorderVisibility;
 
         public BitmapImage VideoChooserImage => CBVM.VideoChooserImage;

@@ -64,6 +64,7 @@ namespace MynaRecorder.ViewModels
         private void UpdateDownloadFlag(object sender, bool flg)
         {
             MainVM.is_downloading_whisper = flg;
+            RaisePropertyChanged("DownloadButtonText");
         }
         private void NavigateHome() {
             Messenger.Default.Send<NavigateMessage>(new NavigateMessage("HomePage", ViewHint));
@@ -366,8 +367,7 @@ namespace MynaRecorder.ViewModels
         {
             get
             {
-                // Read only when a binding asks; no change event is raised for this property in
-                // the shown code.
+                // Raised again when a download starts or ends.
                 if (MainVM.whisper_is_installed)
                 {
                     return "Whisper installed";

@@ -50,6 +50,8 @@ namespace MynaRecorder.ViewModels {
             // The caller passes the device name as state; anything that is not a string leaves it
             // null.
             _deviceName = state as string;
+            // Each visit starts with no analysis, so going back without one sends null.
+            Stats = null;
             RaisePropertyChanged("LanguageOptions");
             RaisePropertyChanged("ScriptLanguage");
             DelegateRecordProperties();
