@@ -215,8 +215,19 @@ namespace MynaRecorder.Recording
             IsPaused = false;
             // Post-processing runs on its own thread so the UI thread is not blocked by the
             // mixdown and encoding. It is a foreground thread, so a program closed meanwhile
-            // exits only once the files are made.
-            Thread t = new Thread(() => PostProcess(abort)); // On a separate, foreground thread
+            // exits only once the files are made. A failure is logged and does not end the
+            // program.
+            Thread t = new Thread(() =>
+            {
+                try
+                {
+                    PostProcess(abort);
+                }
+                catch (Exception ex)
+                {
+                    log.Error("RecordingManager.PostProcess - " + ex);
+                }
+            }); // On a separate, foreground thread
             t.Start(); // let it run async, so that we don't freeze on submit button
         }
 
