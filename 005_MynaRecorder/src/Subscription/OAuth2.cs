@@ -96,8 +96,8 @@ namespace MynaRecorder.Subscription
         }
 
         /// <summary>
-        /// Starts a listener on a free loopback port; redirectUri is its address. A localhost prefix,
-        /// as Windows lets a user without admin rights listen there but not on an address.
+        /// Starts a listener on a free loopback port; redirectUri is its address. The prefix names
+        /// localhost, where Windows lets a user without admin rights listen, and not an address.
         /// </summary>
         internal static HttpListener StartListener(out string redirectUri)
         {

@@ -472,12 +472,12 @@ namespace MynaRecorder.ViewModels
         public BitmapImage CtrlBarTrashImage => CBVM.CtrlBarTrashImage;
         public BitmapImage CtrlBarMonitorImage => CBVM.CtrlBarMonitorImage;
         public Visibility ExtendButtonVisible => CBVM.ExtendButtonVisible;
+        public Visibility ExtendButtonBorderVisibility => CBVM.ExtendButtonBorderVisibility;
 
         /// <summary>
         /// Screen recording is not offered while the Settings page sets recordings audio only.
         /// </summary>
         public Visibility MonitorButtonVisible => MainVM.UserPreferences.AudioOnly ? Visibility.Collapsed : Visibility.Visible;
-        public Visibility ExtendButtonBorderVisibility => CBVM.ExtendButtonBorderVisibility;
 
         public BitmapImage VideoChooserImage => CBVM.VideoChooserImage;
         public BitmapImage VideoStartImage => CBVM.VideoStartImage;
