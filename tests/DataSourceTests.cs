@@ -1,5 +1,11 @@
 using System;
+using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Flows;
+using Google.Apis.Auth.OAuth2.Responses;
+using GoogleLib;
 using log4net;
 using MynaData;
 using MynaDataCommon;
@@ -64,6 +70,44 @@ namespace MynaRecorder.Tests
             await wrapper.Src.FetchCalendar(7, "en");
             Assert.Equal(0, wrapper.Src.Calendar.Count);
             Assert.False(await wrapper.Src.UpdateEventStartEnd(evt));
+        }
+
+        /// <summary>
+        /// Signs GoogleLib in as the browser sign-in would, with a token that a local listener
+        /// revokes, since the tests stop at the sign-in page.
+        /// </summary>
+        static HttpListener SignInToGoogle(string account)
+        {
+            string url;
+            var listener = MynaRecorder.Subscription.OAuth2.StartListener(out url);
+            listener.BeginGetContext(r => { try { listener.EndGetContext(r).Response.Close(); } catch (Exception) { } }, null);
+            var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+            {
+                ClientSecrets = new ClientSecrets { ClientId = "id", ClientSecret = "secret" },
+                RevokeTokenUrl = url + "revoke"
+            });
+            var lib = typeof(GoogleCalendarDataSource).Assembly.GetType("GoogleLib.GoogleLib");
+            lib.GetProperty("Credential", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new UserCredential(flow, "me", new TokenResponse { AccessToken = "token" }));
+            lib.GetField("_accountName", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, account);
+            return listener;
+        }
+
+        [Fact]
+        public void LoggingOutOfGoogleEndsTheSignIn()
+        {
+            var wrapper = new DataSourceWrapper(new UserPrefs());
+            wrapper.Connect(ICalendarDataSource.DataProvider.Google);
+            using (SignInToGoogle("me@example.org"))
+            {
+                Assert.True(wrapper.Src.IsLoggedIn());
+                Assert.Equal("me@example.org", wrapper.Src.AccountName());
+
+                wrapper.Src.Logout();
+
+                Assert.False(wrapper.Src.IsLoggedIn());
+                Assert.Null(wrapper.Src.AccountName());
+            }
         }
 
         [Fact]

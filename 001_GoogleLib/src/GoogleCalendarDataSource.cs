@@ -232,8 +232,21 @@ namespace GoogleLib
         }
         public static async void Logout()
         {
-            if (Credential != null) {
-                await Credential?.RevokeTokenAsync(CancellationToken.None);
+            // Cleared before the revoke, so the sign-in ends here even when revoking fails.
+            UserCredential credential = Credential;
+            Credential = null;
+            _accountName = null;
+            try
+            {
+                if (credential != null) {
+                    await credential.RevokeTokenAsync(CancellationToken.None);
+                }
+            }
+            catch (Exception exc)
+            {
+                // Logged, not thrown: from this async void a failure, such as no network, would
+                // end the program.
+                log.Error("GoogleLib.Logout - Exception: " + exc.Message);
             }
         }
 
