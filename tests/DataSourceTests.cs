@@ -111,6 +111,23 @@ namespace MynaRecorder.Tests
         }
 
         [Fact]
+        public void AFailedSwitchKeepsTheSignedInSource()
+        {
+            var wrapper = new DataSourceWrapper(new UserPrefs());
+            wrapper.Connect(ICalendarDataSource.DataProvider.Google);
+            using (SignInToGoogle("me@example.org"))
+            {
+                // With no data folder the Outlook calendar cannot be built.
+                typeof(DataSourceWrapper).GetField("_appDataPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wrapper, null);
+                Assert.ThrowsAny<ArgumentException>(() => wrapper.Connect(ICalendarDataSource.DataProvider.Outlook));
+
+                Assert.Equal(ICalendarDataSource.DataProvider.Google, wrapper.Src.Provider);
+                Assert.True(wrapper.Src.IsLoggedIn());
+                wrapper.Src.Logout();
+            }
+        }
+
+        [Fact]
         public void DisconnectFallsBackToTheNullSource()
         {
             var wrapper = new DataSourceWrapper(new UserPrefs());

@@ -80,9 +80,6 @@ namespace MynaData
                 return;
             }
 
-            // The old source is logged out before the new one is built.
-            Src?.Logout();
-
             DataSourceParams param = null;
             switch (dp)
             {
@@ -104,9 +101,11 @@ namespace MynaData
             param.AppDataPath = _appDataPath;
             param.WelcomeHTMLPath = WelcomeHtmlPath;
 
-            Src = DataSourceFactory.Factory(param, _up); 
-            // The preference is only saved after the factory succeeds, so a failed connect does
-            // not store the new provider.
+            var src = DataSourceFactory.Factory(param, _up); 
+            // The old source is logged out only once the new one is built, and the preference is
+            // only saved then, so a failed connect keeps the old source signed in and stored.
+            Src?.Logout();
+            Src = src;
             _up.CalendarDataSource = dp;
         }
 

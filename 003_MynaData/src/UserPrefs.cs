@@ -207,9 +207,8 @@ namespace MynaData
                         }
                         else
                         {
-                            // DeleteValue throws when the value is absent. The catch below only
-                            // logs that error.
-                            key.DeleteValue("MynaRecorder");
+                            // An absent value is no error, so the key is still closed below.
+                            key.DeleteValue("MynaRecorder", false);
                         }
                         key.Close();
                     }
@@ -563,7 +562,7 @@ namespace MynaData
 
         public Double GetRecordingThreshold(String devicename)
         {
-            float threshold;
+            double threshold;
 
             // A key not defined yet in this run is defined, which reloads its stored value.
             string key = ThresholdKey(devicename);
@@ -571,9 +570,8 @@ namespace MynaData
                 CreateKey(key);
 
             // A missing value, an empty string or unparsable text all read back as 0. Parsing is
-            // done as float with the current culture, so a stored double loses precision: 0.1
-            // comes back as about 0.10000000149.
-            if (!float.TryParse(MynaData.Properties.Settings.Default[key] as string, out threshold))
+            // done with the current culture.
+            if (!double.TryParse(MynaData.Properties.Settings.Default[key] as string, out threshold))
             {
                 threshold = 0;
             }
@@ -598,7 +596,7 @@ namespace MynaData
         public void SetRecordingThreshold (String devicename, Double value)
         {
             // Double.ToString uses the current culture, which matches the culture-dependent
-            // float.TryParse in GetRecordingThreshold as long as the culture does not change
+            // double.TryParse in GetRecordingThreshold as long as the culture does not change
             // between runs.
             AddOrUpdateUserConfigDynamicSetting(ThresholdKey(devicename), value.ToString ());
         }
