@@ -148,6 +148,7 @@ namespace MynaRecorder.Tests
             Assert.True(e.IsCurrent(0));
             Assert.StartsWith("Q3-Review.-Plan..Pt1-", e.GenerateFilename());
             Assert.StartsWith("UNTITLED-", Event("2", null, 0, 10).GenerateFilename());
+            Assert.StartsWith("The-.Plan.-", Event("4", "The \"Plan\"", 0, 10).GenerateFilename());
 
             var over = Event("3", "Done", -30, -1);
             over.Resume();
@@ -174,6 +175,13 @@ namespace MynaRecorder.Tests
             Assert.False(e.InExtendWindow(7200));
             e.Extend(-200);
             Assert.Equal("00:00:00", e.TimeRemainingFormatted());
+
+            // An ad-hoc recording's end.
+            var open = Event("2", "Ad-hoc", -1, 0);
+            open.ScheduledEnd = DateTime.MaxValue;
+            Assert.True(open.TimeRemainingFormatted().Length > 8);
+            Assert.True(open.MinsRemaining > int.MaxValue);
+            Assert.EndsWith(" mins remaining", open.TimeRemainingListView);
         }
     }
 }

@@ -342,7 +342,7 @@ namespace MynaDataCommon
             // 3725 seconds gives "01:02:05". Hours are not limited to 24.
             long time_remaining_secs = 0;
             if (PassedEndTime == false)
-                time_remaining_secs = Convert.ToInt32((this.ScheduledEnd - DateTime.Now).TotalSeconds);
+                time_remaining_secs = Convert.ToInt64((this.ScheduledEnd - DateTime.Now).TotalSeconds);
             long hours = time_remaining_secs / 3600;
             time_remaining_secs -= hours * 3600;
             long mins = time_remaining_secs / 60;
@@ -355,15 +355,15 @@ namespace MynaDataCommon
             } }
 
         /// <summary>
-        /// Convert.ToInt32 rounds rather than truncates: 89 seconds gives 1, and 100 seconds gives
-        /// 2.
+        /// Convert.ToInt64 rounds rather than truncates: 89 seconds gives 1, and 100 seconds gives
+        /// 2. A long holds the minutes to an ad-hoc recording's end at MaxValue.
         /// </summary>
-        public int MinsRemaining
+        public long MinsRemaining
         {
             get
             {
                 if (PassedEndTime == false)
-                    return Convert.ToInt32((this.ScheduledEnd - DateTime.Now).TotalMinutes);
+                    return Convert.ToInt64((this.ScheduledEnd - DateTime.Now).TotalMinutes);
                 return 0;
             }
         }
@@ -380,10 +380,9 @@ namespace MynaDataCommon
 
         public string EndTimeInformation()
         {
-            // Returns before reading MinsRemaining. For an ad-hoc end of MaxValue, that minute
-            // count would not fit an int.
+            // Returns before reading MinsRemaining, since an ad-hoc recording has no real end.
             if (this.AdHocRecording) return "";
-            int mins = MinsRemaining;
+            long mins = MinsRemaining;
             // In the last minute or so, seconds are shown instead of minutes.
             if (mins <= 1) return string.Format("Ending at {0} ({1} secs)", ScheduledEnd.ToShortTimeString(), SecondsRemaining);
             return string.Format("Ending at {0} ({1} mins)", ScheduledEnd.ToShortTimeString(), mins);
@@ -436,7 +435,7 @@ namespace MynaDataCommon
             string fn = this.Title;
             if (string.IsNullOrEmpty(fn)) fn = "UNTITLED";
             fn = fn.Trim().Replace(" ", "-");
-            fn = fn.Replace(":", ".").Replace("?", ".").Replace("|", ".").Replace("<", ".").Replace(">", ".").Replace("?", ".").Replace("\\", ".").Replace("/", ".").Replace("*", ".");
+            fn = fn.Replace(":", ".").Replace("?", ".").Replace("|", ".").Replace("<", ".").Replace(">", ".").Replace("\"", ".").Replace("\\", ".").Replace("/", ".").Replace("*", ".");
             return string.Format("{0}-{1}", fn, Global.DateTimeSuffix);
         }
     }
