@@ -207,6 +207,7 @@ namespace MynaRecorder.Tests
             Assert.Equal("{" + data.Bookmarks + "}", back.Bookmarks);
             Assert.Equal((0.25, 2, 8000), (back.VAThreshold.Value, back.MicChannel, back.SampleRate));
             Assert.Equal(data.Wavfilename, back.Wavfilename);
+            Assert.Equal(file, back.Jsonfilename);
         }
 
         [Fact]

@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using MynaRecorder.Core;
 using MynaRecorder.ViewModels;
 using Xunit;
@@ -55,6 +58,28 @@ namespace MynaRecorder.Tests
             Assert.Equal("Mic", va.DeviceName);
 
             Assert.Equal(100, ConfigureMicrophoneViewModel.TestRecordingProperties("Mic", false, 0.1).MicLevel);
+        }
+
+        /// <summary>
+        /// A device notification alerts the home page unless it is part of the burst just seen.
+        /// The view model is made without its constructor, which opens the Windows device list.
+        /// </summary>
+        [Fact]
+        public void DeviceNotificationsAlertOncePerBurst()
+        {
+            var devices = (DeviceSettingsViewModel)RuntimeHelpers.GetUninitializedObject(typeof(DeviceSettingsViewModel));
+            var notify = typeof(DeviceSettingsViewModel).GetMethod("NotificationClient_OnStateChange", BindingFlags.NonPublic | BindingFlags.Instance);
+            var last = typeof(DeviceSettingsViewModel).GetProperty("LastStateChange", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            notify.Invoke(devices, null);
+            Assert.True(devices.DeviceStateChangeAlertFlag);
+            devices.DeviceStateChangeAlertFlag = false;
+            notify.Invoke(devices, null);
+            Assert.False(devices.DeviceStateChangeAlertFlag);
+
+            last.SetValue(devices, DateTime.Now.AddSeconds(-2));
+            notify.Invoke(devices, null);
+            Assert.True(devices.DeviceStateChangeAlertFlag);
         }
     }
 }

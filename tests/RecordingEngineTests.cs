@@ -64,6 +64,8 @@ namespace MynaRecorder.Tests
             var file = Path.GetTempFileName();
             var rc = new Controller();
             var chain = Chain(file, 0);
+            var levels = new System.Collections.Generic.List<float>();
+            ((SampleAggregateFilter)chain.FindFilter(FilterType.SampleAggregator)).SampleAggregator.OnNotify += (s, e) => levels.Add(e.AveragePos);
 
             chain.DataAvailable(Buffer(0.5), 3200, rc);
             rc.IsPaused = true;
@@ -78,6 +80,7 @@ namespace MynaRecorder.Tests
             Assert.Equal(Buffer(0.5), buffers[0]);
             Assert.All(buffers[1], b => Assert.Equal(0, b));
             Assert.Equal(6400, rc.Bytes);
+            Assert.Equal(new[] { 0.25f, 0f }, levels.Select(l => (float)Math.Round(l, 2)));
             Assert.Same(chain, chain.FindFilter(FilterType.Pause));
             Assert.IsType<MicWriteFilter>(chain.FindFilter(FilterType.SaveToFile));
         }

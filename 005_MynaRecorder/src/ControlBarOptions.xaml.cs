@@ -95,7 +95,7 @@ namespace MynaRecorder
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            CtrlBar.GetRecordingManager?.SetSampleAggregate(true);
+            CtrlBar.GetRecordingManager?.SetSampleAggregate(false);
         }
 
         public double MicrophoneLevel
@@ -152,7 +152,7 @@ namespace MynaRecorder
             // units, e.g. 300 px at 150% scaling gives 200. The control bar must be shown, or
             // FromVisual returns null.
             Point transformedPos = PresentationSource.FromVisual(CtrlBar).CompositionTarget.TransformFromDevice.Transform(loc);
-            double buttonCenter = transformedPos.X + (CtrlBar.BtnBookmark.Width / 2.0);
+            double buttonCenter = transformedPos.X + (CtrlBar.BtnOptions.Width / 2.0);
             // Centres the window horizontally on the computed point. Width must be set explicitly,
             // because an automatic Width is NaN and would make Left NaN.
             this.Left = buttonCenter - ((this.Width / 2.0));

@@ -128,8 +128,9 @@ namespace MynaRecorder
         private void Grid_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // DragMove blocks until the mouse button is released, so Left and Top already hold the
-            // final position when it is reported.
-            DragMove();
+            // final position when it is reported. It throws unless the left button is down.
+            if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+                DragMove();
 
             if (DC != null)
             {                

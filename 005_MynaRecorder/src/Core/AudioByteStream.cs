@@ -8,8 +8,7 @@ using NAudio.Wave;
 namespace MynaRecorder.Core
 {
     /// <summary>
-    /// Holds captured buffers in arrival order; TotalBytes counts every byte ever added and is not
-    /// reduced by RemoveFirst.
+    /// Holds captured buffers in arrival order; TotalBytes counts the bytes held.
     /// </summary>
     public class AudioByteStream : IEnumerable<AudioBuffer>
     {
@@ -46,6 +45,7 @@ namespace MynaRecorder.Core
             if (NumBuffers == 0) return null;
             var b = _buffers[0];
             _buffers.RemoveAt(0);
+            TotalBytes -= b.NumBytes;
             return b;
         }
 
@@ -62,8 +62,6 @@ namespace MynaRecorder.Core
 
         public byte[] CombinedByteStream()
         {
-            // TotalBytes is never lowered, so after RemoveFirst the array can be longer than the
-            // remaining data, leaving its tail zero.
             if (TotalBytes == 0) return null;
             var ret = new byte[TotalBytes];
             var ptr = 0;

@@ -48,9 +48,10 @@ public class SampleAggregator
     public void Reset()
     {
         count = 0;
-        // Min and max restart at 0, so an all-positive block reports a minimum of 0. The sums are
-        // not cleared, so they accumulate across notifications.
+        // Min and max restart at 0, so an all-positive block reports a minimum of 0. The sums
+        // restart too, so each notification covers its own block.
         maxValue = minValue = 0;
+        sumNegative = sumPositive = 0;
     }
 
     /// <summary>

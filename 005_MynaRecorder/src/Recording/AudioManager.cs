@@ -111,13 +111,14 @@ namespace MynaRecorder.Recording
 
             m_waveSourceSpeakers.DataAvailable += SourceSpeakers_DataAvailable;
             // Disposes the writer when capture stops so the wave header is finalised; the writer
-            // is null afterwards.
+            // is null afterwards. The capture is the sender, since EndRecording has already
+            // cleared the field by then.
             m_waveSourceSpeakers.RecordingStopped += (s, a) =>
             {
                 m_spkrsWriter.Dispose();
                 m_spkrsWriter = null;
-                if (m_waveSourceSpeakers != null)
-                    m_waveSourceSpeakers.Dispose();
+                if (s != null)
+                    ((WasapiLoopbackCapture)s).Dispose();
             };
         }
 
@@ -176,6 +177,7 @@ namespace MynaRecorder.Recording
             if (abort)
                 LogEvent(RecordingEvent.EventType.Abort, DateTime.Now);
             m_silenceWaveOut.Stop();
+            m_silenceWaveOut.Dispose();
 
             // Added at end time so the wait handle is set only after the earlier handler has
             // disposed the writer.

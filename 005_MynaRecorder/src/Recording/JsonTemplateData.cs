@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -90,7 +91,7 @@ namespace MynaRecorder.Recording
             templ = templ.Replace("$WAVFILENAME$", ToLiteral(Wavfilename));
             templ = templ.Replace("$MP3FILENAME$", ToLiteral(Mp3filename));
             templ = templ.Replace("$MP4FILENAME$", ToLiteral(Mp4filename));
-            templ = templ.Replace("$DURATION$", ToLiteral(AudioDuration.ToString()));
+            templ = templ.Replace("$DURATION$", ToLiteral(AudioDuration.ToString(CultureInfo.InvariantCulture)));
             templ = templ.Replace("$SAMPLERATE$", ToLiteral(SampleRate.ToString()));
             templ = templ.Replace("$HOSTNAME$", ToLiteral(Hostname));
             templ = templ.Replace("$TIMEZONE$", ToLiteral(UTCTimeZone));
@@ -107,9 +108,9 @@ namespace MynaRecorder.Recording
             var threshold = 0.0;
             if (VAThreshold != null && VAThreshold.HasValue)
                 threshold = VAThreshold.Value;
-            // double.ToString uses the current culture, so a comma decimal separator here will
-            // give text that the double.Parse in FromJson reads differently under another culture.
-            templ = templ.Replace("$VATHRESHOLD$", ToLiteral(threshold.ToString()));
+            // Numbers are written and read with the invariant culture, so a file reads back the
+            // same under any culture.
+            templ = templ.Replace("$VATHRESHOLD$", ToLiteral(threshold.ToString(CultureInfo.InvariantCulture)));
             templ = templ.Replace("$WORKINGPATH$", ToLiteral(Workingpath));
             templ = templ.Replace("$AUDIOTYPE$", ToLiteral(mono ? "Mono" : "Stereo"));
 
@@ -198,9 +199,8 @@ namespace MynaRecorder.Recording
             // Throws if the file is missing or malformed. The int and double Parse calls below
             // also throw if the numeric strings are absent or not numbers.
             RecordingData rd = Newtonsoft.Json.JsonConvert.DeserializeObject<RecordingData>(File.ReadAllText(filePath));
-            // Jsonfilename is set to the saved wav filename, not to filePath, so calling Write on
-            // the result targets that path.
-            return new JsonTemplateData(rd.Recording.Filename)
+            // Jsonfilename is the file read, so calling Write on the result rewrites that .json.
+            return new JsonTemplateData(filePath)
             {
                 MeetingTitle = rd.Recording.Title,
                 GraphUserAccount = rd.Recording.Useraccount,
@@ -214,14 +214,14 @@ namespace MynaRecorder.Recording
                 Wavfilename = rd.Recording.Filename,
                 Mp3filename = rd.Recording.StreamingFilename,
                 Mp4filename = rd.Recording.StreamingvideoFilename,
-                AudioDuration = double.Parse(rd.Recording.Duration),
+                AudioDuration = double.Parse(rd.Recording.Duration, CultureInfo.InvariantCulture),
                 SampleRate = int.Parse(rd.Recording.Samplerate),
                 Language = rd.Recording.Language,
                 VideoAppName = rd.Recording.Videoappname,
                 Bookmarks = Newtonsoft.Json.JsonConvert.SerializeObject(rd.Recording.Bookmarks),
                 MicChannel = int.Parse(rd.Recording.Micchannel),
                 RecordingDevice = rd.Recording.Recordingdevice,
-                VAThreshold = double.Parse(rd.Recording.Vathreshold),
+                VAThreshold = double.Parse(rd.Recording.Vathreshold, CultureInfo.InvariantCulture),
                 IsAdHoc = rd.Recording.Origination.Trim() == "Ad-hoc"
             };
         }

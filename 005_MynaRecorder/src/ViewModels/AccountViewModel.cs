@@ -203,11 +203,10 @@ namespace MynaRecorder.ViewModels {
             if(!DataSrc.IsLoggedIn()) {
                 try {
                     MainVM.DataSource.Connect(dp);
-                    // The wait bar is shown only while the login call is awaited. An exception
-                    // skips the reset, so it stays visible until the next AwaitLogin change.
+                    // The wait bar is shown only while the login call is awaited; the finally
+                    // below hides it again, after an exception too.
                     AwaitLogin = true;
                     AccountName = await DataSrc.Login(false);
-                    AwaitLogin = false;
 
                     // An empty name means the login did not finish, so the page stays here.
                     if(!string.IsNullOrEmpty(AccountName))  // AccountName is populated
@@ -218,6 +217,9 @@ namespace MynaRecorder.ViewModels {
                 }
                 catch(Exception e) {
                     MessageBox.Show($"An exception occurred during sign-in: {e.Message}", "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                finally {
+                    AwaitLogin = false;
                 }
             }
 

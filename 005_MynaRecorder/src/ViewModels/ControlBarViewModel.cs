@@ -600,14 +600,14 @@ namespace MynaRecorder.ViewModels
         }
 
         /// <summary>
-        /// Greyed out when the proxy is not live or a recording is running. Unlike the monitor
-        /// image, this reads the video manager without a null check.
+        /// Greyed out when there is no video manager, the proxy is not live or a recording is
+        /// running.
         /// </summary>
         internal BitmapImage VideoChooserImage
         {
             get
             {
-                if (!DC.GetVideoManager().ProxyLive || DC.GetVideoManager().Recording)
+                if (DC.GetVideoManager()?.ProxyLive != true || DC.GetVideoManager().Recording)
                 {
                     return BI(CTRL_BAR_VIDEO_CHOOSER_GREY);
                 }
@@ -657,7 +657,7 @@ namespace MynaRecorder.ViewModels
         {
             get
             {
-                if (!DC.GetVideoManager().HaveAppSelected)
+                if (DC.GetVideoManager()?.HaveAppSelected != true)
                 {
                     return false;
                 }

@@ -99,19 +99,15 @@ namespace MynaRecorder.ViewModels
 
         /// <summary>
         /// Devices raise bursts of state notifications. The first one sets the alert flag and the
-        /// time; a later one more than 1.5 seconds after that clears the time so the next burst can
-        /// set the flag again. Notifications within 1.5 seconds are ignored.
+        /// time, and so does the first one more than 1.5 seconds after that, which starts the next
+        /// burst. Notifications within 1.5 seconds are ignored.
         /// </summary>
         private void NotificationClient_OnStateChange()
         {
-            if (!LastStateChange.HasValue)
+            if (!LastStateChange.HasValue || (DateTime.Now - LastStateChange.Value).TotalSeconds > 1.5)
             {
                 DeviceStateChangeAlertFlag = true;
                 LastStateChange = DateTime.Now;
-            }
-            else if ((DateTime.Now - LastStateChange.Value).TotalSeconds > 1.5)
-            {
-                LastStateChange = null;
             }
         }
 
@@ -172,17 +168,20 @@ namespace MynaRecorder.ViewModels
 			MicrophoneDevices = new ObservableCollection<string>();
 			SpeakerDevices = new ObservableCollection<string>();
 
-			MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
-			// Only active endpoints are listed; capture endpoints are microphones and render
-			// endpoints are speakers. Entries are the device ToString values, which are matched
-			// against the stored names.
-			var Devices = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
-			foreach (var device in Devices)
+			using (MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator())
 			{
-				if (device.DataFlow == DataFlow.Capture)
-					MicrophoneDevices.Add(device.ToString());
-				else if (device.DataFlow == DataFlow.Render)
-					SpeakerDevices.Add(device.ToString());
+				// Only active endpoints are listed; capture endpoints are microphones and render
+				// endpoints are speakers. Entries are the device ToString values, which are matched
+				// against the stored names. Each device is released once read.
+				var Devices = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
+				foreach (var device in Devices)
+				{
+					if (device.DataFlow == DataFlow.Capture)
+						MicrophoneDevices.Add(device.ToString());
+					else if (device.DataFlow == DataFlow.Render)
+						SpeakerDevices.Add(device.ToString());
+					device.Dispose();
+				}
 			}
 		}
 

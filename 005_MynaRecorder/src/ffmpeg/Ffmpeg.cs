@@ -39,13 +39,15 @@ namespace MynaRecorder.ffmpeg
             string msg = "ffmpeg.Exec: " + FFMPEG_EXE + " " + args;
             MynaGlobal.Log.Info(msg);
 
-            Process p = new Process();
-            p.StartInfo.FileName = FQExePath();
-            p.StartInfo.Arguments = args;
-            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            p.Start();
-            if (waitforexit)
-                p.WaitForExit();
+            using (Process p = new Process())
+            {
+                p.StartInfo.FileName = FQExePath();
+                p.StartInfo.Arguments = args;
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                p.Start();
+                if (waitforexit)
+                    p.WaitForExit();
+            }
         }
 
         public static void CutFile(string infile, string outfile, double seconds, string workingfolder, int width, int height)
