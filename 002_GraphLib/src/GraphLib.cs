@@ -242,8 +242,9 @@ namespace GraphLib
         }
 
         /// <summary>
-        /// Returns the account name on success or null when sign-in failed or was declined; a new
-        /// provider replaces the previous one each time.
+        /// Returns the account name on success or null when sign-in failed or was declined; any
+        /// other failure, such as no network, throws. A new provider replaces the previous one
+        /// each time.
         /// </summary>
         public static async Task<string> Login(bool silentonly = false)
         {

@@ -128,6 +128,9 @@ namespace GraphLib
             }
             catch (Exception)
             {
+                // Any other failure, such as no network, reaches the caller instead of a request
+                // with no token.
+                throw;
             }
             return null;
         }
