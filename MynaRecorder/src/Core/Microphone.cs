@@ -29,7 +29,7 @@ namespace MynaRecorder.Core
         /// <summary>
         /// These bits are always OR'd into MicMode, whatever flags the caller passes.
         /// </summary>
-        private uint StandardFilters { get { return 49u; } }
+        private uint StandardFilters { get { return (uint)(FilterType.SampleAggregator | FilterType.Pause | FilterType.Mute); } }
 
         private IRecordingController m_rc;
 

@@ -51,16 +51,16 @@ namespace MynaRecorder.Recording
 
         private void Init_Microphone(string deviceName, bool vaEnabled, double recThreshold)
         {
-            RecordingProperties p = new RecordingProperties(false) { Filters = 2, DeviceName = deviceName, RecordingThreshold = recThreshold, VAEnabled = vaEnabled,
-                MicLevel = 100, SampleRate = 16000, Filename = MicRecordingFile };
+            RecordingProperties p = new RecordingProperties(false) { Filters = (uint)FilterType.SaveToFile, DeviceName = deviceName, RecordingThreshold = recThreshold, VAEnabled = vaEnabled,
+                MicLevel = AudioConstants.DEFAULT_MIC_LEVEL, SampleRate = AudioConstants.SAMPLE_RATE_16KHZ, Filename = MicRecordingFile };
 
 
-            // Voice activation with a positive threshold lowers the mic level to 90 and adds
-            // filter flag 4 to the base flags 2, giving 6.
+            // Voice activation with a positive threshold lowers the mic level and adds the
+            // voice activation stage to the recording to file.
             if (vaEnabled && recThreshold > 0)
             {
-                p.MicLevel = 90;
-                p.Filters |= 4;
+                p.MicLevel = AudioConstants.DEFAULT_MIC_LEVEL_FOR_VOICE_ACTIVATION;
+                p.Filters |= (uint)FilterType.VoiceActivation;
             }
 
             p.Controller = _rm;

@@ -1,3 +1,4 @@
+using MynaRecorder.Core;
 using MynaRecorder.ffmpeg;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -22,7 +23,7 @@ namespace MynaRecorder.Recording
         public void PostProcess()
         {
             var am = _rm.AudioMgr;
-            int sampleRate = _rm.Downsample8K ? 8000 : 16000;
+            int sampleRate = _rm.Downsample8K ? AudioConstants.SAMPLE_RATE_8KHZ : AudioConstants.SAMPLE_RATE_16KHZ;
             _rm.log.Debug($"AudioPostProcessor.PostProcess SampleRate={sampleRate} MicChannel={am.MicChannel}");
 
             // Mixed straight into MixOutputFileWav rather than into TempMixOutputFileWav and copied:

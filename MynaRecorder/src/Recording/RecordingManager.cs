@@ -119,7 +119,7 @@ namespace MynaRecorder.Recording
             Win32RecPID = win32recPID;
             BeepDuringRecording = beep;
             // List of processes to spy on during recording
-            TargetProcessList = ProcessList.Build(target_process_templ, Screen.AllScreens, -2);
+            TargetProcessList = ProcessList.Build(target_process_templ, Screen.AllScreens, ProcessInfo.MANUAL_SELECT_PID);
 
             AudioMgr = new AudioManager(this, mixMicrophoneLeft, generated_extension);
             VideoMgr = new VideoManager(this, generated_extension, fn);
@@ -340,7 +340,7 @@ namespace MynaRecorder.Recording
                 UTCTimeZone = StringHelper.UTCTimeZone(),
                 RecordingDevice = AudioMgr.MicProps.DeviceName,
                 VAThreshold = AudioMgr.MicProps.RecordingThreshold,
-                SampleRate = Downsample8K ? 8000 : 16000
+                SampleRate = Downsample8K ? AudioConstants.SAMPLE_RATE_8KHZ : AudioConstants.SAMPLE_RATE_16KHZ
             };
             return td;
         }

@@ -144,17 +144,17 @@ namespace MynaRecorder.ViewModels
             {
                 Filters = (uint)FilterType.MemoryBuffer,
                 DeviceName = deviceName,
-                SampleRate = 16000,
+                SampleRate = AudioConstants.SAMPLE_RATE_16KHZ,
                 RecordingThreshold = threshold,
                 VAEnabled = vaEnabled,
-                MicLevel = 100,
+                MicLevel = AudioConstants.DEFAULT_MIC_LEVEL,
                 MaxRecordingTime = 10
             };
 
             if (props.VARIsActive)
             {
                 props.Filters |= (uint)FilterType.VoiceActivation;
-                props.MicLevel = 90;
+                props.MicLevel = AudioConstants.DEFAULT_MIC_LEVEL_FOR_VOICE_ACTIVATION;
             }
             return props;
         }

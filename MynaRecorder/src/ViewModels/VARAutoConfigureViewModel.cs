@@ -63,12 +63,12 @@ namespace MynaRecorder.ViewModels {
         /// </summary>
         private void DelegateRecordProperties() {
             RecordingProperties recProps = new RecordingProperties(true) {
-                Filters                  = 8,
+                Filters                  = (uint)FilterType.MemoryBuffer,
                 DeviceName               = _deviceName,
-                SampleRate               = 16000,
+                SampleRate               = AudioConstants.SAMPLE_RATE_16KHZ,
                 RecordingThreshold       = 0,
                 MaxRecordingTime         = 22,
-                MicLevel                 = 100
+                MicLevel                 = AudioConstants.DEFAULT_MIC_LEVEL
             };
 
             TheView.OnActivate(recProps);
@@ -85,12 +85,12 @@ namespace MynaRecorder.ViewModels {
                 if(bs == null)
                     throw new InvalidDataException("CANNOT APPLY FILTER: ORIGINAL RECORDING IS NULL");
 
-                VoiceActivationMeter vam = new VoiceActivationMeter(bs, 30);
+                VoiceActivationMeter vam = new VoiceActivationMeter(bs, AudioConstants.PEAK_DIVISOR);
                 Stats                    = vam.Stats;
 
                 // Set after Stats is taken from the meter, so the divisor stored with the stats is
-                // 30, the same value given to the meter.
-                Stats.QuietDivisor       = 30;
+                // the same value given to the meter.
+                Stats.QuietDivisor       = AudioConstants.PEAK_DIVISOR;
 
                 if(vam.Filtered == null)
                     throw new DataException("Filtered stream is null");

@@ -103,7 +103,7 @@ namespace MynaRecorder.ffmpeg
                 files[i] = Path.Combine(srcFolder, filler_filename);
             }
             // Name reflects the total length, e.g. 3 copies gives manifest1800.txt.
-            string outfile = Path.Combine(workingfolder, $"manifest{num_files * 600}.txt");
+            string outfile = Path.Combine(workingfolder, $"manifest{num_files * FILLER_600_DURATION}.txt");
             CreateManifest(files, outfile);
             // CutFile reads a video, not a manifest, so the copies are joined first.
             string joined = Path.ChangeExtension(outfile, ".mp4");
