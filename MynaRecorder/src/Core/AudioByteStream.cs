@@ -119,12 +119,12 @@ namespace MynaRecorder.Core
 
         public IEnumerator<AudioBuffer> GetEnumerator()
         {
-            return ((IEnumerable<AudioBuffer>)_buffers).GetEnumerator();
+            return _buffers.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return ((IEnumerable<AudioBuffer>)_buffers).GetEnumerator();
+            return _buffers.GetEnumerator();
         }
 
         #endregion

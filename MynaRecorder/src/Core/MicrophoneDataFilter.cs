@@ -28,8 +28,7 @@ namespace MynaRecorder.Core
         public IFilter Last()
         {
             if (Next != null) return Next.Last();
-            var self = this;
-            return self as IFilter;
+            return this;
         }
 
         public IFilter FindFilter(FilterType t)

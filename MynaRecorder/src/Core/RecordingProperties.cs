@@ -57,7 +57,7 @@ namespace MynaRecorder.Core
         /// <summary>
         /// Shows "null" instead of an empty text when no threshold is set.
         /// </summary>
-        private string RecordingThresholdStr => RecordingThreshold == null ? "null" : ((double)RecordingThreshold).ToString();
+        private string RecordingThresholdStr => RecordingThreshold == null ? "null" : RecordingThreshold.Value.ToString();
 
 
         /// <summary>

@@ -43,9 +43,9 @@ namespace MynaRecorder.Core
         /// </summary>
         public Stopwatch(bool start = false, int? fromseconds = null)
         {
-            if (fromseconds != null && fromseconds.HasValue)
+            if (fromseconds.HasValue)
             {
-                _countdown = new TimeSpan(0, 0, (int)fromseconds);
+                _countdown = new TimeSpan(0, 0, fromseconds.Value);
             }
             Reset();
             if (start)
@@ -71,13 +71,13 @@ namespace MynaRecorder.Core
                 LastStart = null;
             }
         }
-        public TimeSpan Lap { get { return Running ? DateTime.Now - (DateTime)LastStart : new TimeSpan(0, 0, 0); } }
+        public TimeSpan Lap { get { return Running ? DateTime.Now - LastStart.Value : new TimeSpan(0, 0, 0); } }
         public TimeSpan Elapsed { get { return Running ? _aggreated + Lap : _aggreated; } }
         /// <summary>
         /// Zero when there is no countdown, and negative once it has expired. For example, 60 s
         /// minus 75 s elapsed gives -15 s.
         /// </summary>
-        public TimeSpan Remaining { get { return _countdown != null ? (TimeSpan)_countdown - Elapsed : new TimeSpan(0); } }
+        public TimeSpan Remaining { get { return _countdown != null ? _countdown.Value - Elapsed : new TimeSpan(0); } }
         public int  TotalSeconds { get { return (int)Math.Floor(Elapsed.TotalSeconds);  }}
 
         public override string ToString()

@@ -107,7 +107,7 @@ namespace MynaRecorder.Core
         {
             var numBuffers = ByteSteam.NumBuffers;
             // Leaves the newest exclusions buffers queued; a negative count flushes nothing.
-            if (exclusions != null &&  (exclusions != null)) numBuffers -= ((int)exclusions);
+            if (exclusions != null) numBuffers -= exclusions.Value;
             while (numBuffers > 0)
             {
                 var b = ByteSteam.RemoveFirst();

@@ -106,7 +106,7 @@ namespace MynaRecorder.Recording
             // A missing threshold is written as 0 so the placeholder is always replaced with a
             // number.
             var threshold = 0.0;
-            if (VAThreshold != null && VAThreshold.HasValue)
+            if (VAThreshold.HasValue)
                 threshold = VAThreshold.Value;
             // Numbers are written and read with the invariant culture, so a file reads back the
             // same under any culture.

@@ -417,14 +417,12 @@ namespace MynaRecorder.Recording
         public RecordingEvent GetEvent(RecordingEvent.EventType typ, RecordingEvent.MediaSource ms)
         {
             // Returns the earliest matching event or null.
-            var lst = _events.Where(x => { return x.Media == ms && x.Type == typ; }).FirstOrDefault();
-            return lst;
+            return _events.Where(x => x.Media == ms && x.Type == typ).FirstOrDefault();
         }
 
         public List<RecordingEvent> GetEvents(RecordingEvent.EventType typ, RecordingEvent.MediaSource ms)
         {
-            var lst = _events.Where(x => { return x.Media == ms && x.Type == typ; }).ToList();
-            return lst;
+            return _events.Where(x => x.Media == ms && x.Type == typ).ToList();
         }
 
         // If it never toggles, then recording engine may have stalled

@@ -690,15 +690,13 @@ namespace MynaRecorder.ViewModels
         /// </summary>
         internal void StopVideoRecording()
         {
-            var VM = DC.GetVideoManager();
-            VM?.StopRecording();
+            DC.GetVideoManager()?.StopRecording();
             CmdCtrlBarMonitor();
         }
 
         internal void StartVideoRecording()
         {
-            var VM = DC.GetVideoManager();
-            VM?.StartRecording();
+            DC.GetVideoManager()?.StartRecording();
             CmdCtrlBarMonitor();
         }
 
@@ -707,8 +705,7 @@ namespace MynaRecorder.ViewModels
         /// </summary>
         internal void StartVideoRecordingWithoutToggle()
         {
-            var VM = DC.GetVideoManager();
-            VM?.StartRecording();
+            DC.GetVideoManager()?.StartRecording();
         }
 
         internal void OnCaptureProcessSelectionChange(int pid, int monitorIndex)

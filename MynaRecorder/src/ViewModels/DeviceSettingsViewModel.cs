@@ -82,7 +82,7 @@ namespace MynaRecorder.ViewModels
 			// The callback goes to the enumerator m_deviceEnum; it is unregistered on
 			// ShuttingDownMessage, so registration lasts for the life of this view model.
 			m_notificationClient = new NotificationClientImplementation();
-			m_notifyClient = (IMMNotificationClient)m_notificationClient;
+			m_notifyClient = m_notificationClient;
 			RegisterEndpointNotificationCallback(m_notifyClient);
 
 			m_notificationClient.OnStateChange += NotificationClient_OnStateChange;
