@@ -327,7 +327,7 @@ namespace GoogleLib
             }
             catch (Exception exc)
             {
-                log.Error("GraphLib.FetchCalendar - Exception " + exc.Message);
+                log.Error("GoogleLib.FetchCalendar - Exception " + exc.Message);
                 calendar.LoadException = exc;
             }
         }

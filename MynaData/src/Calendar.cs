@@ -49,7 +49,7 @@ namespace MynaData
 
 
         // CalendarEvent List - maintain everything for now, sort out expired and sorted later
-        private ObservableCollection<CalendarEvent> GraphCalEvents { get; set; } = new ObservableCollection<CalendarEvent>();
+        private ObservableCollection<CalendarEvent> CalEvents { get; set; } = new ObservableCollection<CalendarEvent>();
 
         /// <summary>
         /// Each calendar gets its own audit, and the audit file name comes from Source, so
@@ -63,14 +63,14 @@ namespace MynaData
         }
 
         // Methods =====================================================================================
-        public ObservableCollection<CalendarEvent> Data => GraphCalEvents;
+        public ObservableCollection<CalendarEvent> Data => CalEvents;
 
         public Exception LoadException { get; set; }
 
         //Clears all data from current list of calendar events
         public void Clear()
         {
-            GraphCalEvents.Clear();
+            CalEvents.Clear();
         }
 
         //Inserts a single calendar event in the list of events
@@ -100,7 +100,7 @@ namespace MynaData
             return $"{this} Calendar";
         }
 
-        public int Count => GraphCalEvents.Count;
+        public int Count => CalEvents.Count;
 
         // INTERNAL METHODS =====================================================================================
 
@@ -136,7 +136,7 @@ namespace MynaData
             if (meeting_state != null && meeting_state.OverrideRecordingStatus.HasValue)
                 evt.SetRecord(meeting_state.OverrideRecordingStatus.Value);
 
-            GraphCalEvents.Add(evt);
+            CalEvents.Add(evt);
         }
 
         // Find the first CalendarEvent not marked as stopped and does not pass the end time.
@@ -144,9 +144,9 @@ namespace MynaData
         public CalendarEvent NextOrCurrentEvent(bool isALL = false)
         {
             // Returns the first match in list order, so the result depends on insertion order.
-            for (int i = 0; i < GraphCalEvents.Count; i++)
+            for (int i = 0; i < CalEvents.Count; i++)
             {
-                CalendarEvent test = GraphCalEvents[i];
+                CalendarEvent test = CalEvents[i];
 
                 // With isALL the Recording flag is ignored; otherwise only events set to record
                 // qualify.
@@ -189,10 +189,10 @@ namespace MynaData
         public void RemoveExpiredEvents()
         {
             // Walks backwards so removing an item does not shift indexes still to be visited.
-            for (var i = GraphCalEvents.Count - 1; i >= 0; i--)
+            for (var i = CalEvents.Count - 1; i >= 0; i--)
             {
-                if (GraphCalEvents[i].PassedEndTime)
-                    GraphCalEvents.Remove(GraphCalEvents[i]);
+                if (CalEvents[i].PassedEndTime)
+                    CalEvents.Remove(CalEvents[i]);
             }
         }
 
@@ -202,7 +202,7 @@ namespace MynaData
         public void OnNotifyUserPrefChange()
         {
             // Regenerate the event.Record bools for all events
-            foreach (var evt in GraphCalEvents)
+            foreach (var evt in CalEvents)
             {
                 evt.SetMasterRecord(UserPreferences.CalendarEventCategoryFilters,
                                     UserPreferences.CalendarEventKeywordFilters,

@@ -29,7 +29,7 @@ namespace MynaData
                     ds = new GraphLib.GraphCalendarDataSource(args);
                     break;
                 case ICalendarDataSource.DataProvider.Exchange:
-                    // EXCHANGE throws here even though Calendar.Factory has already built an
+                    // Exchange throws here even though Calendar.Factory has already built an
                     // Exchange calendar.
                     throw new NotImplementedException();
             }

@@ -4,7 +4,7 @@ using MynaDataCommon;
 namespace MynaData
 {
     /// <summary>
-    /// Can be built, but DataSourceWrapper and DataSourceFactory both refuse the EXCHANGE provider.
+    /// Can be built, but DataSourceWrapper and DataSourceFactory both refuse the Exchange provider.
     /// </summary>
     internal class ExchangeCalendar : Calendar
     {

@@ -4,7 +4,7 @@ using MynaDataCommon;
 namespace MynaData
 {
     /// <summary>
-    /// Source is GOOGLE, so its audit file is kept apart from other providers.
+    /// Source is Google, so its audit file is kept apart from other providers.
     /// </summary>
     internal class GoogleCalendar : Calendar
     {
@@ -21,7 +21,7 @@ namespace MynaData
         }
 
         /// <summary>
-        /// Returns the base-class calendar with GOOGLE as its source.
+        /// Returns the base-class calendar with Google as its source.
         /// </summary>
         public static GoogleCalendar Factory(ILog log, string appDataPath, UserPrefs up)
         {

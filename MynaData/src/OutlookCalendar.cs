@@ -4,7 +4,7 @@ using MynaDataCommon;
 namespace MynaData
 {
     /// <summary>
-    /// Source is OUTLOOK; DataSourceFactory pairs it with the Graph data source.
+    /// Source is Outlook; DataSourceFactory pairs it with the Graph data source.
     /// </summary>
     internal class OutlookCalendar : Calendar
     {

@@ -23,7 +23,7 @@ namespace MynaRecorder.Recording
         public int MicChannel;
         public string Workingpath;
         public string MeetingTitle;
-        public string GraphUserAccount;
+        public string UserAccount;
         public string CalendarEvtId;
         public string Attendees;
         public string Bookmarks;
@@ -54,7 +54,7 @@ namespace MynaRecorder.Recording
         public void PopulateFromEvent(CalendarEvent ce)
         {
             MeetingTitle = ce.Title;
-            GraphUserAccount = ce.AccountName;
+            UserAccount = ce.AccountName;
             CalendarEvtId = ce.CalId;
             Attendees = ce.AttendeesCSV();
             IsAdHoc = ce.AdHocRecording;
@@ -81,7 +81,7 @@ namespace MynaRecorder.Recording
                 templ = templ.Replace("$ORIGINATION$", ToLiteral("User Calendar"));
 
             templ = templ.Replace("$TITLE$", ToLiteral(MeetingTitle));
-            templ = templ.Replace("$USERACCOUNT$", ToLiteral(GraphUserAccount));
+            templ = templ.Replace("$USERACCOUNT$", ToLiteral(UserAccount));
             templ = templ.Replace("$NTUSER$", ToLiteral(NTUser));
             templ = templ.Replace("$CALID$", ToLiteral(CalendarEvtId));
             templ = templ.Replace("$ATTENDEES$", ToLiteral(Attendees));
@@ -203,7 +203,7 @@ namespace MynaRecorder.Recording
             return new JsonTemplateData(filePath)
             {
                 MeetingTitle = rd.Recording.Title,
-                GraphUserAccount = rd.Recording.Useraccount,
+                UserAccount = rd.Recording.Useraccount,
                 NTUser = rd.Recording.Ntuser,
                 CalendarEvtId = rd.Recording.Calid,
                 Attendees = rd.Recording.Attendees,
