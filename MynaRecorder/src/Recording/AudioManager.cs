@@ -55,8 +55,8 @@ namespace MynaRecorder.Recording
                 MicLevel = AudioConstants.DEFAULT_MIC_LEVEL, SampleRate = AudioConstants.SAMPLE_RATE_16KHZ, Filename = MicRecordingFile };
 
 
-            // Voice activation with a positive threshold lowers the mic level and adds the
-            // voice activation stage to the recording to file.
+            // Voice activation with a positive threshold lowers the mic level and adds the voice
+            // activation stage ahead of the file writer.
             if (vaEnabled && recThreshold > 0)
             {
                 p.MicLevel = AudioConstants.DEFAULT_MIC_LEVEL_FOR_VOICE_ACTIVATION;
